@@ -14,6 +14,6 @@ public sealed class Structure
     public int Damage { get; set; }
     public bool Rotated { get; set; } // carried opaquely
 
-    // A fence stands from progress 101, anything else from 100.
-    [JsonIgnore] public bool Standing => !Broken && Progress >= (Kind == StructureKind.Fencing ? 101 : 100);
+    // A bridge stands from progress 101 (Rules.BridgePointsNeeded), a barricade from 100.
+    [JsonIgnore] public bool Standing => !Broken && Progress >= (Kind == StructureKind.Bridge ? Rules.BridgePointsNeeded : 100);
 }
