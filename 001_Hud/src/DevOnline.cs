@@ -135,7 +135,7 @@ public partial class DevOnline : Node
             _nextOrder = _clock + 2;
             var mine = match.Game.Units.Where(u => u.Kingdom == match.Me).Select(u => u.Id).Take(5).ToArray();
             if (mine.Length > 0)
-                net.Command(Command.Orders(mine, OrderType.Move, new Cell(_rng.Range(4, 59), _rng.Range(4, 59))));
+                net.Command(Command.Orders(mine, OrderType.Standby, new Cell(_rng.Range(4, 59), _rng.Range(4, 59))));
         }
         // With the flag missing or unparseable, the run never quits from here.
         if (double.TryParse(DevArgs.Value("--play-seconds"), out var d) && _clock - _playStart >= d)

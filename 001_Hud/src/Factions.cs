@@ -1,5 +1,4 @@
 using Godot;
-using Monarch.Core.Content;
 using Monarch.Core.Sim;
 
 /// <summary>Client-side art lookups, from the theme resources in assets/factions.</summary>

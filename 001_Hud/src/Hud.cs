@@ -5,6 +5,7 @@ using System.Linq;
 using Monarch.Core;
 using Monarch.Core.Sim;
 using Monarch.Core.Net;
+using Monarch.Hud;
 
 /// <summary>
 /// The in-game interface: top bar and tax panel, standings and alerts on the right,
@@ -87,6 +88,7 @@ public partial class Hud : CanvasLayer
         Minimap.Selection = selection;
         _standings.Camera = camera;
         _toasts.Camera = camera;
+        _toasts.Minimap = Minimap;
         _selectionPanel.Bind(selection);
         // Spectators get no selection input, here and whenever the HUD is shown again.
         selection.InputEnabled = !Spectating;
@@ -599,7 +601,7 @@ public partial class Hud : CanvasLayer
         switch (e.Kind)
         {
             case EventKind.TaxCollected: OnTaxCollected(e.Kingdom); break;
-            case EventKind.KingDefeated: OnKingDefeated(e.Kingdom, e.Other); break;
+            case EventKind.KingdomFell: OnKingDefeated(e.Kingdom, e.Other); break;
             // The world changed all at once: one banner, not one per broken pair.
             case EventKind.AlliancesBroken: OnAlliancesBroken(); break;
             case EventKind.BaseRazed: OnBaseRazed(e.Cell, e.Kingdom, e.Other); break;

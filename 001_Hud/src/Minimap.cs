@@ -20,10 +20,10 @@ public partial class Minimap : Control
     {
         [MapData.TileType.Grass] = new Color("5b8a3a"),
         [MapData.TileType.Forest] = new Color("2e5627"),
-        [MapData.TileType.RuinedForest] = new Color("566246"),
+        [MapData.TileType.Swamp] = new Color("566246"),
         [MapData.TileType.Water] = new Color("2f6596"),
         [MapData.TileType.Mountain] = new Color("77706a"),
-        [MapData.TileType.Ramp] = new Color("a58c62"),
+        [MapData.TileType.Road] = new Color("a58c62"),
     };
 
     // The image is 64 by 64 tiles, three pixels each.
@@ -106,11 +106,11 @@ public partial class Minimap : Control
                 var cell = new Cell(x, y);
                 Color colour = TerrainColours[game.TerrainAt(cell)];
 
-                // Standing stone structures take the ramp colour.
+                // Standing bridges take the road colour.
                 Structure s = game.StructureAt(cell);
-                if (s != null && s.Kind == StructureKind.Stone && s.Standing)
+                if (s != null && s.Kind == StructureKind.Bridge && s.Standing)
                 {
-                    colour = TerrainColours[MapData.TileType.Ramp];
+                    colour = TerrainColours[MapData.TileType.Road];
                 }
 
                 // Claimed ground is shaded with its owner's colour.

@@ -1,5 +1,6 @@
 using Godot;
 using Monarch.Core.Net;
+using Monarch.Hud;
 
 /// <summary>Game menu: resume, settings (sound knobs, edge pan, game speed), controls, leave, quit.</summary>
 public partial class PauseMenu : CanvasLayer

@@ -500,16 +500,16 @@ public partial class SelectionController : Node2D
 
         var order = c switch
         {
-            Command.Move => OrderType.Stand,
-            Command.Build => OrderType.FoundBase,
-            Command.Hold => OrderType.HoldBase,
-            Command.Clear => OrderType.ClearLand,
-            Command.Bridge => OrderType.Bridge,
-            Command.Fence => OrderType.Fence,
+            Command.Move => OrderType.Standby,
+            Command.Build => OrderType.Build,
+            Command.Hold => OrderType.Defend,
+            Command.Clear => OrderType.Clear,
+            Command.Bridge => OrderType.BuildBridge,
+            Command.Fence => OrderType.BuildFence,
             Command.Demolish => OrderType.Demolish,
             Command.Seal => OrderType.SealCave,
             Command.Auto => OrderType.Auto,
-            _ => OrderType.Stand
+            _ => OrderType.Standby
         };
 
         var units = Selected;
@@ -784,24 +784,24 @@ public partial class SelectionController : Node2D
         if (u.Order is { } o && o != OrderType.Auto)
             return o switch
             {
-                OrderType.Stand => u.HasPath ? "moving" : "standing by",
-                OrderType.FoundBase => "founding a base",
-                OrderType.HoldBase => "holding a base",
-                OrderType.ClearLand => "clearing land",
-                OrderType.Bridge => "building a bridge",
-                OrderType.Fence => "raising a barricade",
+                OrderType.Standby => u.HasPath ? "moving" : "standing by",
+                OrderType.Build => "founding a base",
+                OrderType.Defend => "holding a base",
+                OrderType.Clear => "clearing land",
+                OrderType.BuildBridge => "building a bridge",
+                OrderType.BuildFence => "raising a barricade",
                 OrderType.Demolish => "wrecking",
                 OrderType.SealCave => "sealing a cave",
                 _ => "idle"
             };
         string plan = u.Plan switch
         {
-            Intent.Grow => "expanding",
+            Intent.Build => "expanding",
             Intent.Work => "working",
-            Intent.Hunt => "hunting a king",
-            Intent.Siege => "besieging",
-            Intent.Guard => "defending",
-            Intent.March => u.HasPath ? "on the move" : "waiting",
+            Intent.Chase => "hunting a king",
+            Intent.Camp => "besieging",
+            Intent.Defend => "defending",
+            Intent.Hold => u.HasPath ? "on the move" : "waiting",
             _ => "idle"
         };
         return "auto, " + plan;

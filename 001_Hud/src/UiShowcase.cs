@@ -35,7 +35,7 @@ public partial class UiShowcase : Node
             for (var i = mine.Count; i < 3; i++)
                 mine.Add(g.SpawnUnit(0, g.Castles[0] + new Cell(2 + i, -2), 180 + 90 * i));
             // The first unit gets a move order.
-            g.Order(mine[0], OrderType.Move, mine[0].Tile + new Cell(4, -3));
+            g.Order(mine[0], OrderType.Standby, mine[0].Tile + new Cell(4, -3));
             return mine;
         });
         // The king joins the selection, and the camera centres on it.
@@ -69,8 +69,8 @@ public partial class UiShowcase : Node
                 break;
             default:
                 // Needs at least three castles and one cave.
-                hud.Notify(new GameEvent(EventKind.UnitDied, 2, 3, world0.Castles[2]));
-                hud.Notify(new GameEvent(EventKind.CaveFound, -1, -1, world0.Map.Caves[0]));
+                hud.Notify(new GameEvent(EventKind.KingdomFell, 2, 3, world0.Castles[2]));
+                hud.Notify(new GameEvent(EventKind.MonsterReleased, -1, -1, world0.Map.Caves[0]));
                 break;
         }
     }

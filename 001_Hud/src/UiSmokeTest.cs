@@ -3,6 +3,7 @@ using Godot;
 using Monarch.Core;
 using Monarch.Core.Maps;
 using Monarch.Core.Sim;
+using Monarch.Hud;
 
 /// Drives the real HUD and SelectionController through the same input events a player's clicks
 /// and keys produce, and asserts on the outcome.
@@ -113,6 +114,7 @@ public partial class UiSmokeTest : Node
                 Next(day, 1);
                 break;
             case 5:
+            {
                 // Building: box-select a worker, B, left-click a free tile.
                 Check(Info().Contains("unit"), "box-drag selects units", Info());
                 var worker = TestUnit();
@@ -136,6 +138,7 @@ public partial class UiSmokeTest : Node
                 });
                 Next(day, 25);
                 break;
+            }
             case 6:
                 Check(Game.IsOwnBase(_target, 0), "the Build command founds a base at the tile",
                     $"no base at {_target}; units: {Describe()}");
@@ -162,7 +165,7 @@ public partial class UiSmokeTest : Node
                 var fencer = TestUnit();
                 _workerId = fencer.Id;
                 var spotFence = NearbyTile(fencer.Tile,
-                    t => Game.CanBuildFence(t) && Game.WorkSpot(WorkKind.Fence, t, fencer.Tile).HasValue);
+                    t => Game.CanBuildFence(t) && Game.WorkSpot(WorkKind.BuildFence, t, fencer.Tile).HasValue);
                 if (spotFence == null) { Fail("no tile to fence near a unit"); Finish(); return; }
                 _target = spotFence.Value;
                 Click(Selection.PositionOf(fencer));
@@ -178,7 +181,7 @@ public partial class UiSmokeTest : Node
             case 10:
             {
                 Structure barricade = Game.StructureAt(_target);
-                bool standing = barricade != null && barricade.Kind == StructureKind.Barricade
+                bool standing = barricade != null && barricade.Kind == StructureKind.Fence
                                 && barricade.Standing && Game.IsSolid(_target);
                 // Breaking without Next keeps this step and retries it on each later day. Example:
                 // Next at day 100 with wait 15 sets _waitUntil to 115, so the step retries until
@@ -214,7 +217,7 @@ public partial class UiSmokeTest : Node
                 // The unit is placed on the bank with high strength and the kingdom is given 5000
                 // gold, so neither position nor funds stop the bridge order.
                 DevHost.Both(g => { var b = g.PieceById(id); g.Teleport(b, bank); b.Strength = 1000;
-                                    g.Order(b, OrderType.Stand, bank); g.KingdomOf(0).Gold = 5000; });
+                                    g.Order(b, OrderType.Standby, bank); g.KingdomOf(0).Gold = 5000; });
                 Camera().JumpTo(Board.Center(bank));
                 Next(day, 1);
                 break;
@@ -290,7 +293,7 @@ public partial class UiSmokeTest : Node
                 After(0.3, () =>
                 {
                     var order = DevHost.Both(g => g.SpawnUnit(0, g.Map.StartingBases(0)[0], 50)).Order;
-                    Check(order == OrderType.Stand,
+                    Check(order == OrderType.Standby,
                           "with New units stand by on, new units get a Standby order", "");
                     Toggle("New units stand by").ButtonPressed = false;
                     CheckChrome(() =>
@@ -416,10 +419,10 @@ public partial class UiSmokeTest : Node
     {
         // Reuses the first standing unit unless an offset is given. An offset always spawns a new
         // unit of strength 300 at the castle plus that offset, or (2, -1) when none is given.
-        var existing = OwnUnits().FirstOrDefault(u => u.Order == OrderType.Stand);
+        var existing = OwnUnits().FirstOrDefault(u => u.Order == OrderType.Standby);
         if (existing != null && offset == null) return existing;
         Cell at = Game.Castles[0] + (offset ?? new Cell(2, -1));
-        return DevHost.Both(g => { var p = g.SpawnUnit(0, at, 300); g.Order(p, OrderType.Stand, p.Tile); return p; });
+        return DevHost.Both(g => { var p = g.SpawnUnit(0, at, 300); g.Order(p, OrderType.Standby, p.Tile); return p; });
     }
 
     /// A tile near @from that passes @ok, else null. Walks outward in rings.
