@@ -6,7 +6,21 @@ public enum Intent
     None, Hold, Build, Work, Camp, Chase, Defend,
 }
 
-public enum StepResult { Moved, Turned, Fought, Raided, Absorbed, Blocked }
+/// <summary>What a piece's step did.</summary>
+public enum StepResult
+{
+    Moved,
+    // The way ahead was blocked, so the piece turned onto another way without stepping.
+    Turned,
+    // It walked into an enemy and attacked it.
+    Fought,
+    // It walked into an enemy base and razed it.
+    Raided,
+    // It stepped into an own unit and merged with it.
+    Absorbed,
+    // It could not step: a piece in the way, or no way at all.
+    Blocked,
+}
 
 public enum OrderType { Standby, Build, Defend, Clear, BuildBridge, BuildFence, Demolish, SealCave, Auto }
 

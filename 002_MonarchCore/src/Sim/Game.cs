@@ -7,7 +7,7 @@ namespace Monarch.Core.Sim;
 /// A stage being played: the rules over a GameState. Everything it knows is in the state, so a
 /// Game made from a loaded copy goes on exactly as the original would.
 /// </summary>
-public sealed class Game
+public sealed partial class Game
 {
     public GameState State { get; }
     public MapDefinition Map { get; }
@@ -55,6 +55,9 @@ public sealed class Game
         foreach (var cell in Map.Caves) State.Caves.Add(new Cave { Cell = cell });
         foreach (var cell in Map.BrokenBridges)
             State.Structures.Add(new Structure { Kind = StructureKind.Bridge, Cell = cell, Broken = true });
+        // The land starts held as a whole pass of the sweep would leave it.
+        var holders = Holders();
+        for (int i = 0; i < State.Owner.Length; i++) State.Owner[i] = Claim(MapData.CellAt(i), holders);
     }
 
     public Game(GameState state)
@@ -214,7 +217,7 @@ public sealed class Game
                     if (PieceById(id) is { IsUnit: true } unit && unit.Kingdom == c.K) Order(unit, type, tile);
                 break;
             case "king" when c.C is { } tile && KingOf(c.K) is { } king:
-                king.OrderTile = tile;
+                SendKing(king, tile);
                 break;
             // Setting a rate by hand turns auto tax off, as the treasury slider says.
             case "tax" when c.V is { } rate:
@@ -273,6 +276,127 @@ public sealed class Game
         if (State.Over) return;
         State.Tick++;
         State.Day = State.Tick / Rules.TicksPerDay;
+        Sweep();
+        if (State.Tick % Rules.TicksPerDay == 0) Upkeep();
+        Move();
         if (State.Day >= Rules.MaxDays) ForceEnd(-1);
+    }
+
+    // --- the economy ---------------------------------------------------------------
+
+    /// <summary>
+    /// The sweep passes the whole map once every SweepMapTiles / SweepTilesPerTick ticks (17,
+    /// about 8 days), a slice a tick in row order, so where it is follows from the tick alone.
+    /// </summary>
+    public const int SweepTicks = (Rules.SweepMapTiles + Rules.SweepTilesPerTick - 1) / Rules.SweepTilesPerTick;
+
+    // Bases and castles hold the land within this many steps of them (the eight tiles around).
+    public const int LandReach = 1;
+
+    private void Sweep()
+    {
+        int tiles = State.Terrain.Length, slice = (State.Tick - 1) % SweepTicks;
+        var holders = Holders();
+        for (int i = slice * tiles / SweepTicks; i < (slice + 1) * tiles / SweepTicks; i++)
+        {
+            var cell = MapData.CellAt(i);
+            State.Owner[i] = Claim(cell, holders);
+            int castle = CastleOwner(cell);
+            if (castle >= 0 && KingdomOf(castle).Alive) Collect(castle);
+            if (holders.GetValueOrDefault(cell) is { } b && b.Kingdom != castle) Grow(State.Bases.Find(x => x.Cell == cell)!);
+        }
+    }
+
+    // Who holds land: each base, and the castle of each kingdom still standing.
+    private Dictionary<Cell, (int Kingdom, bool Castle)?> Holders()
+    {
+        var holders = new Dictionary<Cell, (int Kingdom, bool Castle)?>();
+        foreach (var b in State.Bases) holders[b.Cell] = (b.Kingdom, false);
+        for (int k = 0; k < 4; k++)
+            if (KingdomOf(k).Alive) holders[Castles[k]] = (k, true);
+        return holders;
+    }
+
+    /// <summary>
+    /// A land tile (not water or mountain) belongs to the base or castle on it, else to the first
+    /// within LandReach in row order; -1 when none is.
+    /// </summary>
+    private int Claim(Cell cell, Dictionary<Cell, (int Kingdom, bool Castle)?> holders)
+    {
+        if (IsWater(cell) || TerrainAt(cell) == MapData.TileType.Mountain) return -1;
+        if (holders.GetValueOrDefault(cell) is { } here) return here.Kingdom;
+        for (int dy = -LandReach; dy <= LandReach; dy++)
+            for (int dx = -LandReach; dx <= LandReach; dx++)
+                if (holders.GetValueOrDefault(cell + new Cell(dx, dy)) is { } near) return near.Kingdom;
+        return -1;
+    }
+
+    // Tax comes in when the sweep passes the castle, if the king is home and the gate is clear.
+    private void Collect(int k)
+    {
+        var kingdom = KingdomOf(k);
+        if (KingOf(k) is not { AtCastle: true } || !GateClear(k)) return;
+        if (kingdom.AutoTax) kingdom.TaxRate = Rules.AutoTaxRate(kingdom.Gold, kingdom.Human);
+        // Each base pays rate × people ÷ 256, and the people it pays with leave it.
+        long paid = 0;
+        foreach (var b in State.Bases.Where(b => b.Kingdom == k))
+        {
+            int tax = kingdom.TaxRate * b.Population / 256;
+            b.Population -= tax;
+            paid += tax;
+        }
+        kingdom.Gold = (int)Math.Min(Rules.MaxFunds, kingdom.Gold + paid);
+        Raise(EventKind.TaxCollected, k, -1, Castles[k]);
+    }
+
+    /// <summary>
+    /// The gate is the tile below the castle: clear while nothing blocks it and no enemy stands
+    /// on it.
+    /// </summary>
+    public bool GateClear(int k)
+    {
+        var gate = Castles[k] + Cell.Down;
+        return !IsSolid(gate) && !(PieceAt(gate) is { } p && IsEnemy(k, p.Kingdom));
+    }
+
+    /// <summary>
+    /// A base grows by PopulationPerTerritory for each tile of clear land it holds, up to
+    /// BasePopulationCap; from BaseReleaseAt it sends BaseReleaseAt of its people out as a unit,
+    /// who join an own unit standing on the base, and wait while anyone else stands there.
+    /// </summary>
+    private void Grow(Base b)
+    {
+        int land = 0;
+        for (int dy = -LandReach; dy <= LandReach; dy++)
+            for (int dx = -LandReach; dx <= LandReach; dx++)
+            {
+                var c = b.Cell + new Cell(dx, dy);
+                if (OwnerAt(c) == b.Kingdom && MapData.IsClearLand(TerrainAt(c))) land++;
+            }
+        b.Population = Math.Min(Rules.BasePopulationCap, b.Population + land * Rules.PopulationPerTerritory);
+        if (b.Population < Rules.BaseReleaseAt) return;
+        var standing = PieceAt(b.Cell);
+        if (standing is { IsUnit: true } own && own.Kingdom == b.Kingdom)
+            own.Strength = Math.Min(Rules.MaxStrength, own.Strength + Rules.BaseReleaseAt);
+        else if (standing == null) SpawnUnit(b.Kingdom, b.Cell, Rules.BaseReleaseAt);
+        else return;
+        b.Population -= Rules.BaseReleaseAt;
+    }
+
+    /// <summary>
+    /// Once a day units cost their kingdom their strength ÷ UpkeepDivisor in gold (never below
+    /// none), and a unit off its kingdom's land, away from its bases, loses strength ÷
+    /// AttritionDivisor, at least one.
+    /// </summary>
+    private void Upkeep()
+    {
+        foreach (var unit in Units.ToList())
+        {
+            var kingdom = KingdomOf(unit.Kingdom);
+            kingdom.Gold = Math.Max(0, kingdom.Gold - unit.Strength / Rules.UpkeepDivisor);
+            if (OwnerAt(unit.Tile) == unit.Kingdom) continue;
+            unit.Strength -= Math.Max(1, unit.Strength / Rules.AttritionDivisor);
+            if (unit.Strength <= 0) unit.Dead = true;
+        }
     }
 }

@@ -35,6 +35,9 @@ public sealed class Piece
 
     public bool Working { get; set; }
 
+    // Points of work put into the land it is clearing; starts afresh when it sets to work.
+    public int WorkDone { get; set; }
+
     public bool CallingForHelp { get; set; }
 
     public Cell CastleTile { get; set; }
