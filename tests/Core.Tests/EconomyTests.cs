@@ -27,6 +27,13 @@ public class EconomyTests
         return host;
     }
 
+    // A unit of the kingdom standing at Red's gate, below the castle.
+    private static void AtGate(Game game, int k)
+    {
+        var gate = game.Castles[0] + Cell.Down;
+        game.Order(game.SpawnUnit(k, gate, 50), OrderType.Standby, gate);
+    }
+
     private static int Gold(MatchHost host) => host.Game.KingdomOf(0).Gold;
     private static int People(MatchHost host) => host.Game.State.Bases.Single(b => b.Kingdom == 0).Population;
 
@@ -41,9 +48,9 @@ public class EconomyTests
         Assert.Equal(Rules.StartingFunds + 5, Gold(taxed));
 
         Assert.Equal(Rules.StartingFunds, Gold(Taxed(20, 64, g => g.Teleport(g.KingOf(0)!, g.Castles[0] + new Cell(2, 0)))));
-        Assert.Equal(Rules.StartingFunds, Gold(Taxed(20, 64, g => g.SpawnUnit(1, g.Castles[0] + Cell.Down, 50))));
+        Assert.Equal(Rules.StartingFunds, Gold(Taxed(20, 64, g => AtGate(g, 1))));
         // An own unit at the gate doesn't shut it.
-        Assert.Equal(Rules.StartingFunds + 5, Gold(Taxed(20, 64, g => g.SpawnUnit(0, g.Castles[0] + Cell.Down, 50))));
+        Assert.Equal(Rules.StartingFunds + 5, Gold(Taxed(20, 64, g => AtGate(g, 0))));
         Assert.Equal(Rules.MaxFunds, Gold(Taxed(30, 255, g => g.KingdomOf(0).Gold = Rules.MaxFunds - 5)));
     }
 
@@ -68,20 +75,23 @@ public class EconomyTests
         base0.Population = 10;
         var base1 = game.State.Bases.First(b => b.Kingdom == 1);
         base1.Population = 190;
+        var base2 = game.State.Bases.First(b => b.Kingdom == 2);
+        base2.Population = 190;
         host.Submit(new Command { T = "standby", K = 1, V = 1 });
         Sweep(host);
-        // Nine tiles of clear land give 9 × 16 = 144 people a pass.
-        Assert.Equal(154, base0.Population);
+        // All nine tiles around it clear land it holds: 16 people a pass.
+        Assert.Equal(26, base0.Population);
         Assert.DoesNotContain(game.Units, u => u.Kingdom == 0);
-        // 190 + 144 stops at the cap of 255, and 200 of them go out as a unit.
-        Assert.Equal(55, base1.Population);
+        // At 206, 200 of them go out as a unit, standing by where it appears when so told.
+        Assert.Equal(6, base1.Population);
         var unit = game.Units.Single(u => u.Kingdom == 1);
         Assert.Equal((base1.Cell, Rules.BaseReleaseAt, OrderType.Standby), (unit.Tile, unit.Strength, unit.Order));
+        // Without, it acts on its own at once.
+        Assert.Equal(6, base2.Population);
+        Assert.DoesNotContain(game.Units, u => u.Kingdom == 2 && u.IsOrdered);
 
         base1.Population = 190;
         Sweep(host);
-        var auto = game.PieceAt(base0.Cell)!;
-        Assert.Equal((base0.Cell, (OrderType?)null), (auto.Tile, auto.Order));
         Assert.Equal(Rules.BaseReleaseAt * 2, unit.Strength);   // the next release joined the unit standing there
     }
 

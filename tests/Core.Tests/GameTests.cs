@@ -109,8 +109,11 @@ public class GameTests
     public void TheStageEndsOnTheLastDayOrWhenForced()
     {
         var game = New();
-        while (!game.State.Over) game.Tick();
-        Assert.Equal((Rules.MaxDays, Rules.MaxDays * Rules.TicksPerDay, -1), (game.State.Day, game.State.Tick, game.State.Winner));
+        game.State.Tick = Rules.MaxDays * Rules.TicksPerDay - 2;
+        game.Tick();
+        Assert.False(game.State.Over);
+        game.Tick();
+        Assert.Equal((true, Rules.MaxDays, -1), (game.State.Over, game.State.Day, game.State.Winner));
         Assert.Contains(game.TakeEvents(), e => e.Kind == EventKind.GameOver);
         game.Tick();
         Assert.Equal(Rules.MaxDays, game.State.Day);

@@ -138,7 +138,9 @@ public class OrderTests
         Ticks(host, 2);
         Order(host, OrderType.Auto, Castle, unit);
         Ticks(host, 3);
-        Assert.Equal((2, (OrderType?)null, false), (unit.Tile.X - Field.X, unit.Order, unit.HasPath));
+        // It acts on its own again: no order, and no longer bound for the tile.
+        Assert.Null(unit.Order);
+        Assert.NotEqual(Field + new Cell(8, 0), unit.Destination);
     }
 
     [Fact]
@@ -173,6 +175,8 @@ public class OrderTests
         Assert.Equal((0, Rules.BuildBaseMaxTroops), (founded.Kingdom, founded.Population));
         Assert.Equal((100, (OrderType?)null), (founder.Strength, founder.Order));
         Assert.Equal(Rules.StartingFunds - Rules.BaseCost, Gold(host));
+        // Kept still, so that founding bases on its own spends nothing here.
+        Order(host, OrderType.Standby, Field, founder);
 
         // A small unit walks there and settles whole.
         var settlers = Unit(host, Field + new Cell(6, 0), 150);

@@ -26,12 +26,15 @@ public sealed partial class Game
     // Every piece takes its step or does its work for the tick.
     private void Move()
     {
+        _planned = 0;
         foreach (var piece in State.Pieces.ToArray())
         {
-            if (piece.Dead) continue;
+            // Corpses don't act, nor the units of a kingdom that fell earlier in the tick (gone).
+            if (piece.Dead || !piece.IsMonster && !KingdomOf(piece.Kingdom).Alive) continue;
             if (piece.IsKing && piece.HasPath) Step(piece);
             else if (piece.IsUnit && piece.Order is { } order) CarryOut(piece, order);
-            // Units on auto make their own plans, and monsters roam, elsewhere.
+            else if (piece.IsUnit) Act(piece);
+            else if (piece.IsMonster) Roam(piece);
         }
     }
 
@@ -44,46 +47,45 @@ public sealed partial class Game
     /// </summary>
     private void CarryOut(Piece unit, OrderType order)
     {
-        var tile = unit.OrderTile;
+        if (!Pursue(unit, order, unit.OrderTile)) Drop(unit);
+    }
+
+    /// <summary>
+    /// A tick of an order's work at the tile, for an ordered unit or one following its plan; false
+    /// when it can't be carried out or the work is done.
+    /// </summary>
+    private bool Pursue(Piece unit, OrderType order, Cell tile)
+    {
         switch (order)
         {
             // Go there and stand by.
             case OrderType.Standby:
-                if (unit.Tile != tile && !Walk(unit, tile)) Drop(unit);
-                break;
+                return unit.Tile == tile || Walk(unit, tile);
             // Found a base there, or for Defend take up one of ours, and hold it.
             case OrderType.Build or OrderType.Defend:
             {
                 bool hold = order == OrderType.Defend;
                 bool ours = hold && IsOwnBase(tile, unit.Kingdom);
                 if (!CanBuildBase(tile, unit.Kingdom, watchtower: hold) || !ours && KingdomOf(unit.Kingdom).Gold < Rules.BaseCost)
-                    Drop(unit);
-                else if (unit.Tile != tile && !Walk(unit, tile))
-                    Drop(unit);
-                else if (unit.Tile == tile && !ours)
-                    Found(unit, hold);
-                break;
+                    return false;
+                if (unit.Tile != tile) return Walk(unit, tile);
+                if (!ours) Found(unit, hold);
+                return true;
             }
             // Order() leaves no Auto order behind; one set by other means is dropped the same.
             case OrderType.Auto:
-                Drop(unit);
-                break;
+                return false;
             default:
             {
                 var kind = order.Work()!.Value;
                 // Ordered clearers need OrderedClearMin people.
                 if (!CanWork(unit, kind, tile) || kind == WorkKind.ClearLand && unit.Strength < Rules.OrderedClearMin)
-                    Drop(unit);
-                else if (!IsWorkSpot(kind, tile, unit.Tile))
-                {
-                    // A way already set keeps its end while that is still a place to work from.
-                    var spot = unit.Destination is { } end && IsWorkSpot(kind, tile, end) ? end : WorkSpot(kind, tile, unit.Tile);
-                    unit.Working = false;
-                    if (spot == null || !Walk(unit, spot.Value)) Drop(unit);
-                }
-                else if (!Work(unit, kind, tile))
-                    Drop(unit);
-                break;
+                    return false;
+                if (IsWorkSpot(kind, tile, unit.Tile)) return Work(unit, kind, tile);
+                // A way already set keeps its end while that is still a place to work from.
+                var spot = unit.Destination is { } end && IsWorkSpot(kind, tile, end) ? end : WorkSpot(kind, tile, unit.Tile);
+                unit.Working = false;
+                return spot != null && Walk(unit, spot.Value);
             }
         }
     }
@@ -293,7 +295,8 @@ public sealed partial class Game
     /// Takes the piece's next step along its Path, facing its way. A step into an own unit at
     /// the end of the way merges with it. When the next tile has turned solid, or another piece
     /// stands in the way, the piece takes another way if there is one (Turned); else it waits
-    /// (Blocked).
+    /// (Blocked). A step into an enemy piece attacks it (Fought), one into an enemy base or empty
+    /// castle takes it (Raided); either way the piece stays where it is for the tick.
     /// </summary>
     private StepResult Step(Piece piece)
     {
@@ -302,17 +305,101 @@ public sealed partial class Game
         if (!CanStep(piece.Tile, next, IsSolid)) return TakeAnotherWay(piece);
         if (PieceAt(next) is { } other)
         {
-            // Walking into an enemy will attack it (Fought); until fights exist it waits.
-            if (IsEnemy(piece.Kingdom, other.Kingdom)) return StepResult.Blocked;
+            if (IsEnemy(piece.Kingdom, other.Kingdom))
+            {
+                Fight(piece, other);
+                return StepResult.Fought;
+            }
             if (next != piece.Destination) return TakeAnotherWay(piece);
             if (!CanMerge(piece, other)) return StepResult.Blocked;
             Merge(piece, other);
             return StepResult.Absorbed;
         }
-        // Walking into an enemy base will raze it (Raided); until raids exist it walks on.
+        if (Raid(piece, next)) return StepResult.Raided;
         piece.Tile = next;
         piece.Path.RemoveAt(0);
         return StepResult.Moved;
+    }
+
+    // --- fights --------------------------------------------------------------------
+
+    /// <summary>
+    /// The attacker strikes for its strength / AttackDivisor; then the defender, if it still
+    /// stands, answers with what it has left / ReplyDivisor. A king at his castle is struck with
+    /// CastleAttackDivisor and answers with CastleReplyDivisor. A blow takes at least one, so
+    /// every fight comes to an end.
+    /// </summary>
+    private void Fight(Piece attacker, Piece defender)
+    {
+        bool castle = defender.AtCastle;
+        if (defender.IsKing) Raise(EventKind.KingAttacked, defender.Kingdom, attacker.Kingdom, defender.Tile);
+        Strike(defender, attacker.Strength / (castle ? Rules.CastleAttackDivisor : Rules.AttackDivisor), attacker);
+        if (!defender.Dead) Strike(attacker, defender.Strength / (castle ? Rules.CastleReplyDivisor : Rules.ReplyDivisor), defender);
+    }
+
+    /// <summary>
+    /// A piece whose strength reaches 0 dies, and a king's kingdom falls with him. A battle is a
+    /// fight to a death: it counts for both kingdoms (monsters keep no count) and is won by the
+    /// one left standing.
+    /// </summary>
+    private void Strike(Piece piece, int blow, Piece by)
+    {
+        piece.Strength = Math.Max(0, piece.Strength - Math.Max(1, blow));
+        if (piece.Strength > 0) return;
+        piece.Dead = true;
+        if (piece.Kingdom != Piece.MonsterKingdom) KingdomOf(piece.Kingdom).BattlesFought++;
+        if (by.Kingdom != Piece.MonsterKingdom)
+        {
+            KingdomOf(by.Kingdom).BattlesFought++;
+            KingdomOf(by.Kingdom).BattlesWon++;
+        }
+        if (piece.IsKing) Fall(piece.Kingdom, by.Kingdom);
+    }
+
+    /// <summary>
+    /// Walking into an enemy base razes it. Walking onto an enemy castle whose king is away (one
+    /// at home stands in the way and is fought) storms it: the castle is the kingdom's seat, so
+    /// the kingdom falls as if its king had. Monsters raze bases but take no castles.
+    /// </summary>
+    private bool Raid(Piece piece, Cell tile)
+    {
+        if (BaseAt(tile) is { } b && IsEnemy(piece.Kingdom, b.Kingdom))
+        {
+            State.Bases.Remove(b);
+            Raise(EventKind.BaseRazed, b.Kingdom, piece.Kingdom, tile);
+            return true;
+        }
+        int castle = CastleOwner(tile);
+        if (castle < 0 || piece.IsMonster || !KingdomOf(castle).Alive || !IsEnemy(piece.Kingdom, castle)) return false;
+        Fall(castle, piece.Kingdom);
+        return true;
+    }
+
+    /// <summary>
+    /// A monster's tick. It walks MonsterWalkMin..MonsterWalkMax steps on one heading (its
+    /// Facing), taking a new heading when the way ahead is solid or blocked, and a tried step
+    /// counts as one; after a walk it rests, at MonsterRestPercent, for 1..MonsterRestMax days.
+    /// It fights what it walks into and raids bases as Step has every piece do.
+    /// </summary>
+    private void Roam(Piece monster)
+    {
+        if (monster.Resting > 0)
+        {
+            if (State.Tick % Rules.TicksPerDay == 0) monster.Resting--;
+            return;
+        }
+        if (monster.WalkLeft <= 0)
+        {
+            monster.WalkLeft = State.Rng.Range(Rules.MonsterWalkMin, Rules.MonsterWalkMax);
+            monster.Facing = Directions[State.Rng.Range(0, Directions.Length - 1)];
+        }
+        var next = monster.Tile + monster.Facing;
+        monster.Path = [next];
+        if (!CanStep(monster.Tile, next, IsSolid) || Step(monster) == StepResult.Blocked)
+            monster.Facing = Directions[State.Rng.Range(0, Directions.Length - 1)];
+        monster.Path.Clear();
+        if (--monster.WalkLeft == 0 && State.Rng.Percent(Rules.MonsterRestPercent))
+            monster.Resting = State.Rng.Range(1, Rules.MonsterRestMax);
     }
 
     // The unit direction from one tile toward another.

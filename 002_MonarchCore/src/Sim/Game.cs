@@ -268,8 +268,8 @@ public sealed partial class Game
     }
 
     /// <summary>
-    /// One tick of the clock, Rules.TicksPerDay to a day; the stage ends on day Rules.MaxDays with
-    /// no winner.
+    /// One tick of the clock, Rules.TicksPerDay to a day. The stage is over when one kingdom
+    /// stands, the winner; else it ends on day Rules.MaxDays with no winner.
     /// </summary>
     public void Tick()
     {
@@ -277,9 +277,19 @@ public sealed partial class Game
         State.Tick++;
         State.Day = State.Tick / Rules.TicksPerDay;
         Sweep();
-        if (State.Tick % Rules.TicksPerDay == 0) Upkeep();
+        if (State.Tick % Rules.TicksPerDay == 0)
+        {
+            Upkeep();
+            Heal();
+            RunComputers();
+        }
         Move();
-        if (State.Day >= Rules.MaxDays) ForceEnd(-1);
+        WatchKings();
+        // Alliances break at the second fall, so the last two standing are never allies and fight
+        // on until one stands alone. None stands when the last two fall in one tick.
+        var standing = Enumerable.Range(0, 4).Where(k => KingdomOf(k).Alive).ToList();
+        if (standing.Count <= 1) ForceEnd(standing.Count == 1 ? standing[0] : -1);
+        else if (State.Day >= Rules.MaxDays) ForceEnd(-1);
     }
 
     // --- the economy ---------------------------------------------------------------
@@ -293,17 +303,24 @@ public sealed partial class Game
     // Bases and castles hold the land within this many steps of them (the eight tiles around).
     public const int LandReach = 1;
 
+    /// <summary>
+    /// The sweep also clears away the corpses on its slice, so one lies where it fell until the
+    /// sweep next passes there (at most SweepTicks ticks), and stirs the dens it passes.
+    /// </summary>
     private void Sweep()
     {
         int tiles = State.Terrain.Length, slice = (State.Tick - 1) % SweepTicks;
+        int from = slice * tiles / SweepTicks, to = (slice + 1) * tiles / SweepTicks;
+        State.Pieces.RemoveAll(p => p.Dead && MapData.Index(p.Tile) >= from && MapData.Index(p.Tile) < to);
         var holders = Holders();
-        for (int i = slice * tiles / SweepTicks; i < (slice + 1) * tiles / SweepTicks; i++)
+        for (int i = from; i < to; i++)
         {
             var cell = MapData.CellAt(i);
             State.Owner[i] = Claim(cell, holders);
             int castle = CastleOwner(cell);
             if (castle >= 0 && KingdomOf(castle).Alive) Collect(castle);
             if (holders.GetValueOrDefault(cell) is { } b && b.Kingdom != castle) Grow(State.Bases.Find(x => x.Cell == cell)!);
+            if (CaveAt(cell) is { Sealed: false } cave) Stir(cave);
         }
     }
 
@@ -360,8 +377,8 @@ public sealed partial class Game
     }
 
     /// <summary>
-    /// A base grows by PopulationPerTerritory for each tile of clear land it holds, up to
-    /// BasePopulationCap; from BaseReleaseAt it sends BaseReleaseAt of its people out as a unit,
+    /// A base grows with its land: by PopulationPerTerritory when all the tiles within LandReach are
+    /// clear land it holds, by that share of it otherwise, up to BasePopulationCap; from BaseReleaseAt it sends BaseReleaseAt of its people out as a unit,
     /// who join an own unit standing on the base, and wait while anyone else stands there.
     /// </summary>
     private void Grow(Base b)
@@ -373,7 +390,8 @@ public sealed partial class Game
                 var c = b.Cell + new Cell(dx, dy);
                 if (OwnerAt(c) == b.Kingdom && MapData.IsClearLand(TerrainAt(c))) land++;
             }
-        b.Population = Math.Min(Rules.BasePopulationCap, b.Population + land * Rules.PopulationPerTerritory);
+        int reach = (2 * LandReach + 1) * (2 * LandReach + 1);
+        b.Population = Math.Min(Rules.BasePopulationCap, b.Population + land * Rules.PopulationPerTerritory / reach);
         if (b.Population < Rules.BaseReleaseAt) return;
         var standing = PieceAt(b.Cell);
         if (standing is { IsUnit: true } own && own.Kingdom == b.Kingdom)
@@ -384,19 +402,87 @@ public sealed partial class Game
     }
 
     /// <summary>
-    /// Once a day units cost their kingdom their strength ÷ UpkeepDivisor in gold (never below
+    /// Once a day a kingdom pays the strength of all its units ÷ UpkeepDivisor in gold (never below
     /// none), and a unit off its kingdom's land, away from its bases, loses strength ÷
     /// AttritionDivisor, at least one.
     /// </summary>
     private void Upkeep()
     {
+        for (int k = 0; k < 4; k++)
+        {
+            var kingdom = KingdomOf(k);
+            kingdom.Gold = Math.Max(0, kingdom.Gold - Units.Where(u => u.Kingdom == k).Sum(u => u.Strength) / Rules.UpkeepDivisor);
+        }
         foreach (var unit in Units.ToList())
         {
-            var kingdom = KingdomOf(unit.Kingdom);
-            kingdom.Gold = Math.Max(0, kingdom.Gold - unit.Strength / Rules.UpkeepDivisor);
             if (OwnerAt(unit.Tile) == unit.Kingdom) continue;
             unit.Strength -= Math.Max(1, unit.Strength / Rules.AttritionDivisor);
             if (unit.Strength <= 0) unit.Dead = true;
         }
+    }
+
+    // --- kings and dens ------------------------------------------------------------
+
+    /// <summary>
+    /// Once a day a king at his castle heals LeaderStartStrength / LeaderHealDivisor, up to
+    /// LeaderStartStrength.
+    /// </summary>
+    private void Heal()
+    {
+        foreach (var king in State.Pieces.Where(p => p.AtCastle && !p.Dead))
+            king.Strength = Math.Min(Rules.LeaderStartStrength, king.Strength + Rules.LeaderStartStrength / Rules.LeaderHealDivisor);
+    }
+
+    // A king is in danger, and calls his units for help, while an enemy stands beside him.
+    private void WatchKings()
+    {
+        foreach (var king in State.Pieces.Where(p => p.IsKing && !p.Dead))
+            king.CallingForHelp = State.Pieces.Any(p => !p.Dead && Cell.Chebyshev(p.Tile, king.Tile) == 1 && IsEnemy(king.Kingdom, p.Kingdom));
+    }
+
+    /// <summary>
+    /// "If he falls, so does the kingdom": the king is dead (where he stood, if his castle was
+    /// stormed), the kingdom is no longer Alive and its castle holds no land. Its units disband
+    /// and its bases are left empty, gone from the map: a fallen kingdom has no people, as the
+    /// standings and the end screen show. At the second fall every alliance breaks.
+    /// </summary>
+    private void Fall(int k, int conqueror)
+    {
+        var kingdom = KingdomOf(k);
+        // Found dead or alive: one who fell in a fight is dead already.
+        if (State.Pieces.Find(p => p.IsKing && p.Kingdom == k) is { } king)
+        {
+            king.Dead = true;
+            king.CallingForHelp = false;
+        }
+        kingdom.Alive = false;
+        kingdom.FellOnDay = State.Day;
+        State.Pieces.RemoveAll(p => p.IsUnit && p.Kingdom == k && !p.Dead);
+        State.Bases.RemoveAll(b => b.Kingdom == k);
+        Raise(EventKind.KingdomFell, k, conqueror, Castles[k]);
+        if (State.Kingdoms.Count(x => !x.Alive) != 2) return;
+        // The news only when an alliance of two standing kingdoms breaks.
+        bool allied = State.Kingdoms.Any(x => x.Alive && x.Ally >= 0 && KingdomOf(x.Ally).Alive);
+        foreach (var x in State.Kingdoms) x.Ally = -1;
+        if (allied) Raise(EventKind.AlliancesBroken, -1, -1, default);
+    }
+
+    /// <summary>
+    /// An open den counts up CaveCounterStep each time the sweep passes it, not each day: from
+    /// CaveCounterStart that is a monster every 15 passes (255 ticks) per den, where a count a day
+    /// would release one every 15 days and swamp the map. At CaveSpawnAt it releases a monster of
+    /// MonsterStrength onto its tile, once nobody stands there, and counts again from the start.
+    /// </summary>
+    private void Stir(Cave cave)
+    {
+        cave.Counter = Math.Min(Rules.CaveSpawnAt, cave.Counter + Rules.CaveCounterStep);
+        if (cave.Counter < Rules.CaveSpawnAt || PieceAt(cave.Cell) != null) return;
+        State.Pieces.Add(new Piece
+        {
+            Id = State.NextId++, Kind = PieceKind.Monster, Kingdom = Piece.MonsterKingdom,
+            Strength = Rules.MonsterStrength, Tile = cave.Cell,
+        });
+        cave.Counter = Rules.CaveCounterStart;
+        Raise(EventKind.MonsterReleased, -1, -1, cave.Cell);
     }
 }
