@@ -51,13 +51,13 @@ public partial class UiShowcase : Node
                 Input.WarpMouse(GetViewport().GetVisibleRect().Size / 2 + new Vector2(70, -40));
                 break;
             case "menu":
-                hud.FindChildren("*").OfType<PauseMenu>().First().Open();
+                hud.FindChildren("*", owned: false).OfType<PauseMenu>().First().Open();
                 break;
             case "settings":
-                var menu = hud.FindChildren("*").OfType<PauseMenu>().First();
+                var menu = hud.FindChildren("*", owned: false).OfType<PauseMenu>().First();
                 menu.Open();
                 // Pressed is emitted as a click would; First throws if no button reads "Settings".
-                menu.FindChildren("*", "Button").OfType<Button>()
+                menu.FindChildren("*", "Button", owned: false).OfType<Button>()
                     .First(b => b.Text == "Settings").EmitSignal(BaseButton.SignalName.Pressed);
                 break;
             case "site":

@@ -337,7 +337,7 @@ public partial class UiSmokeTest : Node
     void CheckChrome(System.Action then)
     {
         // Settings: a knob's value reaches the bus it is labelled for.
-        var knob = Hud().FindChildren("*").OfType<Knob>().First();
+        var knob = Hud().FindChildren("*", owned: false).OfType<Knob>().First();
         knob.Value = 0.5f;
         float music = AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Music"));
         // A knob value of 0.5 is expected to give 0.5² = 0.25 linear, about -12 dB, within 0.1 dB.
@@ -362,7 +362,7 @@ public partial class UiSmokeTest : Node
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
             After(0.3, () =>
             {
-                var menu = Hud().FindChildren("*").OfType<PauseMenu>().First();
+                var menu = Hud().FindChildren("*", owned: false).OfType<PauseMenu>().First();
                 Check(menu.Visible && Net.Instance.Match.Paused,
                       "Esc with nothing selected opens the menu and pauses practice", "");
                 menu.Close();
@@ -395,7 +395,7 @@ public partial class UiSmokeTest : Node
 
     CameraController Camera() => (CameraController)GetViewport().GetCamera2D();
 
-    CheckButton Toggle(string text) => Hud().FindChildren("*", "CheckButton")
+    CheckButton Toggle(string text) => Hud().FindChildren("*", "CheckButton", owned: false)
         .OfType<CheckButton>().First(b => b.Text == text);
 
     /// Every unit of the player's own.
