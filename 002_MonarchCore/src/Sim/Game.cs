@@ -377,9 +377,10 @@ public sealed partial class Game
     }
 
     /// <summary>
-    /// A base grows with its land: by PopulationPerTerritory when all the tiles within LandReach are
-    /// clear land it holds, by that share of it otherwise, up to BasePopulationCap; from BaseReleaseAt it sends BaseReleaseAt of its people out as a unit,
-    /// who join an own unit standing on the base, and wait while anyone else stands there.
+    /// A base grows with its land, a pass at a time: by PopulationPerTerritory when all the tiles
+    /// within LandReach are clear land it holds, by that share of it otherwise, up to
+    /// BasePopulationCap. From BaseReleaseAt it sends BaseReleaseAt of its people out as a unit, who
+    /// join an own unit standing on the base, and wait while anyone else stands there.
     /// </summary>
     private void Grow(Base b)
     {
