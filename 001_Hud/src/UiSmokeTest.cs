@@ -259,12 +259,18 @@ public partial class UiSmokeTest : Node
                 break;
             }
             case 17:
+                // An auto unit may have settled beside the spot since the menu opened, and the
+                // order would be refused: again, with a standing worker.
+                if (Selection.Problem(SelectionController.Command.Hold, _target) != null)
+                { Menu().Hide(); _workerId = TestUnit().Id; _step = 16; break; }
                 Check(Menu().Visible && Menu().GetItemIndex(8) >= 0 && !Menu().IsItemDisabled(Menu().GetItemIndex(8)),
                     "right-clicking a free spot offers Defend", MenuDump());
                 Choose(8);
                 Next(day, 25);
                 break;
             case 18:
+                // Likewise while the worker walked there, which dropped the order.
+                if (!Game.IsOwnBase(_target, 0) && !Game.CanBuildBase(_target, 0)) { _workerId = TestUnit().Id; _step = 16; break; }
                 Check(Game.IsOwnBase(_target, 0) && OwnUnits().Any(u => u.Tile == _target && u.Order == OrderType.Defend),
                     "Defend founds a base and a unit stays on it", $"at {_target}");
                 // Ctrl+A: every unit of the player's, including one that was never selected.
