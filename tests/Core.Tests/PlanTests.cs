@@ -40,6 +40,24 @@ public class PlanTests
     }
 
     [Fact]
+    public void IdleHoldersLeaveTheOthersTheirTurnsToPlan()
+    {
+        // More idle holders than a tick's planning, each on its own base with nowhere else to go,
+        // ahead of a unit with no plan in the piece list.
+        var host = Host();
+        var home = host.Game.Castles[0];
+        Array.Fill(host.Game.State.Owner, 1);
+        for (var i = 0; i <= Rules.PlanningPerTick; i++)
+        {
+            host.Game.State.Bases.Add(new Base { Cell = home + new Cell(i, 3), Kingdom = 0 });
+            host.Game.SpawnUnit(0, home + new Cell(i, 3), 10);
+        }
+        var unit = host.Game.SpawnUnit(0, home + new Cell(0, 5), 10);
+        for (var i = 0; i < 3 && unit.Plan == Intent.None; i++) host.Tick();
+        Assert.Equal(Intent.Hold, unit.Plan);
+    }
+
+    [Fact]
     public void UnitsAnswerTheirKingsCallForHelp()
     {
         var host = Host();

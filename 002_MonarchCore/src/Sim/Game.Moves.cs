@@ -36,6 +36,7 @@ public sealed partial class Game
             else if (piece.IsUnit) Act(piece);
             else if (piece.IsMonster) Roam(piece);
         }
+        if (_planned < Rules.PlanningPerTick) State.LastPlanner = 0;
     }
 
     // --- orders ------------------------------------------------------------------

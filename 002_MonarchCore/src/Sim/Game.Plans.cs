@@ -13,13 +13,16 @@ public sealed partial class Game
 
     /// <summary>
     /// A tick of a unit on auto: it follows its plan, and makes a new one when it has none, or
-    /// stands idle holding a base or in a camp, as long as this tick's planning allows.
+    /// stands idle holding a base or in a camp, as long as this tick's planning allows; the turns
+    /// to plan go round the units in id order (LastPlanner), so each gets one in time.
     /// </summary>
     private void Act(Piece unit)
     {
-        if ((unit.Plan == Intent.None || unit.IsHolding && unit.Plan != Intent.Defend) && _planned < Rules.PlanningPerTick)
+        if ((unit.Plan == Intent.None || unit.IsHolding && unit.Plan != Intent.Defend) && _planned < Rules.PlanningPerTick
+            && unit.Id > State.LastPlanner)
         {
             _planned++;
+            State.LastPlanner = unit.Id;
             MakePlan(unit);
         }
         if (!FollowPlan(unit)) Forget(unit);

@@ -25,5 +25,9 @@ public sealed class GameState
     public List<Cave> Caves { get; set; } = [];
     public List<Piece> Pieces { get; set; } = [];
     public int NextId { get; set; } = 1;
+
+    // The last unit on auto that made a plan: planning goes on past it, in id order, and starts
+    // from the first unit again after a tick that left planning unused.
+    public int LastPlanner { get; set; }
     public Rng Rng { get; set; } = new();
 }
