@@ -37,14 +37,18 @@ public class SessionTests
     }
 
     [Fact]
-    public void WatchingLeavesEveryKingdomToTheComputer()
+    public void WatchingLeavesEveryKingdomToTheComputerAndTheWatcherMayPause()
     {
         var practice = new PracticeHost();
         practice.Local.Poll(0);
         practice.Local.Send(new Msg("take") { I = -1 });
         practice.Local.Send(new Msg("start"));
-        var start = practice.Session.Match!.Game.State.Settings;
-        Assert.All(start.Human, Assert.False);
+        var state = practice.Session.Match!.Game.State;
+        Assert.All(state.Settings.Human, Assert.False);
+        practice.Local.Send(new Msg("pause") { V = 1 });
+        practice.Update(0);
+        practice.Update(5000);
+        Assert.Equal(0, state.Tick);
     }
 
     [Fact]

@@ -103,8 +103,9 @@ public sealed class Session
             }
             case "pause":
             {
-                // Any seated player may pause or resume, not only the host; spectators cannot.
-                if (_match == null || SeatOf(c) < 0) return;
+                // Any seated player may pause or resume, not only the host; a spectator only when
+                // nobody else is in the room, as in a watched practice match.
+                if (_match == null || SeatOf(c) < 0 && HumanCount > 1) return;
                 _paused = m.V == 1;
                 // Resuming restarts the clock from now, so paused time is not replayed as a burst
                 // of ticks.
