@@ -128,7 +128,8 @@ public sealed class GameServer : IDisposable
         while (true)
         {
             var r = await ws.ReceiveAsync(buffer.AsMemory(), _stop.Token);
-            if (r.MessageType == WebSocketMessageType.Close) return;
+            // A clean close is a peer leaving its room; a socket that breaks off is a drop (Accept).
+            if (r.MessageType == WebSocketMessageType.Close) { lock (_gate) Handle(peer, new Msg("leave")); return; }
             message.Write(buffer, 0, r.Count);
             if (message.Length > MaxIncoming) return;
             if (!r.EndOfMessage) continue;

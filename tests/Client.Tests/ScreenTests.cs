@@ -84,7 +84,7 @@ public sealed class ScreenTests : IDisposable
     }
 
     [Fact]
-    public void J15_the_online_screen_connects_creates_a_locked_room_and_starts_with_a_second_player()
+    public void J15_the_online_screen_connects_creates_a_locked_room_starts_with_a_second_player_who_leaves()
     {
         using var server = GameServer.Start(0);
         Start();
@@ -118,7 +118,9 @@ public sealed class ScreenTests : IDisposable
         Assert.Equal(1, Hear("start").You);
         Wait(() => Replica?.State.Day >= 1, "the online match is under way");
         Assert.Equal(0, Net.Instance.Match.Me);
+        // Bob leaves as the game's Leave does, closing his connection: his seat is free again.
         bob.Close();
+        Wait(() => Net.Instance.Room.Slots[1].Name == "Computer", "Bob's seat freed");
         GameHost.Stop();
     }
 
