@@ -57,7 +57,8 @@ public static class DisplayServer
 {
     static string _clipboard = "";
 
-    public static string GetName() => "headless";
+    /// <summary>"headless" when the host was started with --headless, as in Godot; else the stand-in's display.</summary>
+    public static string GetName() => Runtime.Headless ? "headless" : "stand-in";
 
     /// <summary>The one window counts as focused, so edge panning reads the pointer.</summary>
     public static bool WindowIsFocused(int windowId = 0) => true;

@@ -37,6 +37,9 @@ public static class Runtime
     /// <summary>The main window's size, from project.godot's [display] window/size/viewport_width and _height.</summary>
     public static Vector2 ViewportSize { get; private set; } = new(1152, 648);
 
+    /// <summary>Started with --headless (DisplayServer.GetName).</summary>
+    public static bool Headless { get; set; }
+
     public static ulong Frames { get; private set; }
     public static bool QuitRequested { get; private set; }
     public static int ExitCode { get; private set; }

@@ -44,6 +44,7 @@ public static class GameHost
 
         FixedDelta = int.TryParse(Value("--fixed-fps"), out var fps) && fps > 0 ? 1.0 / fps : 0;
         QuitAfter = long.TryParse(Value("--quit-after"), out var frames) ? frames : 0;
+        Runtime.Headless = engine.Contains("--headless");
         string project = Value("--path") ?? FindProject()
             ?? throw new DirectoryNotFoundException("No project.godot here or in any folder above; give --path DIR.");
 
