@@ -151,6 +151,8 @@ public partial class Net : Node
             case "closed":         // the host shut the room
                 Match = null;
                 Room = null;
+                // A match dropped this way takes the game scene back to the title.
+                if (GetTree().CurrentScene is global::GameScene) GetTree().ChangeSceneToFile(MenuScene);
                 break;
             default:
                 // Anything not handled above goes to the match if there is one, and is otherwise

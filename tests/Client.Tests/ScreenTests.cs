@@ -124,6 +124,31 @@ public sealed class ScreenTests : IDisposable
         GameHost.Stop();
     }
 
+    [Fact]
+    public void J16_a_guest_goes_back_to_the_title_when_the_host_leaves_the_match()
+    {
+        using var server = GameServer.Start(0);
+        Start();
+        var hal = new ServerConnection(server.Url) { Name = "Hal" };
+        var heard = new List<Msg>();
+        Next(hal, heard, "welcome");
+        hal.Send(new Msg("create") { Name = "Hal's room" });
+        string code = Next(hal, heard, "room").Room!.Code;
+        Press("Play online");
+        Field("Server", server.Url);
+        Field("ABCD", code);
+        Press("Join");
+        Wait(() => Shows("Hal's room"), "the guest in the room");
+        Press("Ready");
+        Wait(() => Next(hal, heard, "room").Room!.Slots[1].Ready, "the guest ready");
+        hal.Send(new Msg("start"));
+        Wait(() => Replica?.State.Day >= 1, "the online match is under way");
+        // The host leaves as the game's Leave does, closing its connection.
+        hal.Close();
+        Wait(() => GameHost.Tree.CurrentScene is Menu && Shown<Button>(b => b.Text == "Play online").Any(), "the guest back on the title");
+        Stop();
+    }
+
     /// <summary>Clicks the text field shown with this placeholder, empties it and types.</summary>
     static void Field(string placeholder, string text)
     {
