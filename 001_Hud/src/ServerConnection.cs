@@ -125,14 +125,15 @@ public sealed class ServerConnection : Connection
         }
         else if (state == WebSocketPeer.State.Closed)
         {
-            if (_lastState == WebSocketPeer.State.Open)
+            // A clean close from the server passes through Closing, so that counts as open too.
+            if (_lastState is WebSocketPeer.State.Open or WebSocketPeer.State.Closing)
                 Inbox.Enqueue(new Msg("_dropped"));       // local-only marker: Net decides whether we were mid-match
             Connected = false;
             // Schedule the next dial once, with a capped exponential backoff.
             if (_retryAt == 0)
                 _retryAt = nowMs + Math.Min(5_000, 300 * Math.Pow(2, _retries++));
             // _retries above 1 means a second failed dial before the socket ever opened.
-            Status = _lastState == WebSocketPeer.State.Open || _retries > 1
+            Status = _lastState is WebSocketPeer.State.Open or WebSocketPeer.State.Closing || _retries > 1
                 ? "Can't reach the server — retrying…"
                 : "Connecting to server…";
             if (nowMs >= _retryAt)

@@ -34,6 +34,7 @@ public partial class WebSocketPeer : PacketPeer
     CancellationTokenSource _cancel;
     Channel<(byte[] Data, WriteMode Mode)> _outbox;
     (int Code, string Reason)? _closing;
+    volatile bool _closeHeard;
     readonly ConcurrentQueue<byte[]> _inbox = new();
 
     public int InboundBufferSize { get; set; } = 65535;
@@ -50,6 +51,7 @@ public partial class WebSocketPeer : PacketPeer
         _cancel = new CancellationTokenSource();
         _outbox = Channel.CreateUnbounded<(byte[], WriteMode)>();
         _closing = null;
+        _closeHeard = false;
         Volatile.Write(ref _phase, (int)State.Connecting);
         _state = State.Connecting;
         _ = Run(uri, _socket, _outbox, _cancel.Token);
@@ -68,7 +70,7 @@ public partial class WebSocketPeer : PacketPeer
             while (true)
             {
                 var result = await socket.ReceiveAsync(buffer, token);
-                if (result.MessageType == WebSocketMessageType.Close) break;
+                if (result.MessageType == WebSocketMessageType.Close) { _closeHeard = true; break; }
                 message.Write(buffer, 0, result.Count);
                 if (!result.EndOfMessage) continue;
                 _inbox.Enqueue(message.ToArray());
@@ -107,7 +109,10 @@ public partial class WebSocketPeer : PacketPeer
     {
         while (_inbox.TryDequeue(out var packet)) Packets.Enqueue(packet);
         var phase = (State)Volatile.Read(ref _phase);
-        _state = phase == State.Open && _closing != null ? State.Closing : phase;
+        // A clean close shows as Closing first: while ours waits for its answer, and for one poll
+        // after the other side's.
+        _state = phase == State.Open && _closing != null ? State.Closing
+            : phase == State.Closed && _state == State.Open && _closeHeard ? State.Closing : phase;
     }
 
     public State GetReadyState() => _state;

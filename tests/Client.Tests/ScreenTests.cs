@@ -1,4 +1,7 @@
+using System.Net.WebSockets;
 using Godot;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Monarch.Core.Maps;
 using Monarch.Core.Net;
 using Monarch.Server;
@@ -147,6 +150,31 @@ public sealed class ScreenTests : IDisposable
         hal.Close();
         Wait(() => GameHost.Tree.CurrentScene is Menu && Shown<Button>(b => b.Text == "Play online").Any(), "the guest back on the title");
         Stop();
+    }
+
+    [Fact]
+    public async Task J16_a_connection_the_server_closes_cleanly_is_heard_as_dropped()
+    {
+        // A server that closes cleanly once the game has said hello.
+        var app = WebApplication.CreateSlimBuilder().Build();
+        app.Urls.Add("http://127.0.0.1:0");
+        app.UseWebSockets();
+        app.Run(async ctx =>
+        {
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            await ws.ReceiveAsync(new byte[64 * 1024], default);
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default);
+        });
+        await app.StartAsync();
+        Start();
+        var heard = new List<string>();
+        Net.Instance.Received += m => heard.Add(m.T);
+        Press("Play online");
+        Field("Server", app.Urls.First().Replace("http:", "ws:") + "/ws");
+        Press("Connect");
+        Wait(() => heard.Contains("_dropped"), "the drop heard");
+        Stop();
+        await app.StopAsync();
     }
 
     /// <summary>Clicks the text field shown with this placeholder, empties it and types.</summary>
