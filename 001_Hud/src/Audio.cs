@@ -25,6 +25,8 @@ public partial class Audio : Node
 	readonly Dictionary<string, AudioStreamWav> _effects = new();
 	readonly List<AudioStreamPlayer> _effectPlayers = new();
 	AudioStreamPlayer _musicA, _musicB, _current;
+	// The fade-out under way on each music player, if any.
+	readonly Dictionary<AudioStreamPlayer, Tween> _fades = new();
 	Mood _mood = Mood.None;
 	string _lastTrack = "";
 	/// <summary>
@@ -160,6 +162,8 @@ public partial class Audio : Node
 		// The two players alternate. The new one rises from -40 dB to 0 while the old one falls
 		// over the same 1.5 s.
 		_current = _current == _musicA ? _musicB : _musicA;
+		// A player still fading out from a change just before is taken back, fade and all.
+		if (_fades.Remove(_current, out var fade)) fade.Kill();
 		_current.Stream = stream;
 		_current.VolumeDb = -40f;
 		_current.Play();
@@ -170,7 +174,7 @@ public partial class Audio : Node
 	void FadeOut(AudioStreamPlayer player)
 	{
 		if (!player.Playing) return;
-		var tween = CreateTween();
+		var tween = _fades[player] = CreateTween();
 		tween.TweenProperty(player, "volume_db", -40.0f, FadeSeconds);
 		tween.TweenCallback(Callable.From(player.Stop));
 	}

@@ -102,6 +102,8 @@ public partial class Tween : RefCounted
         return step;
     }
 
+    public void Kill() => _killed = true;
+
     /// <summary>Advances the tween; false once it is over (finished, killed, or its node freed).</summary>
     internal bool Step(double delta)
     {
