@@ -95,13 +95,13 @@ public partial class DevOnline : Node
         }
         if (net.Room is { } room && net.Match == null)
         {
-            // The code file is written and the host's settings sent together, once, on the first
-            // frame in a room.
-            if (!_wroteCode && DevArgs.Value("--code-out") is { } codeOut)
+            // The code file (with --code-out) is written and the host's settings sent together,
+            // once, on the first frame in a room.
+            if (!_wroteCode)
             {
                 _wroteCode = true;
-                using var file = FileAccess.Open(codeOut, FileAccess.ModeFlags.Write);
-                file.StoreString(room.Code);
+                if (DevArgs.Value("--code-out") is { } codeOut)
+                    using (var file = FileAccess.Open(codeOut, FileAccess.ModeFlags.Write)) file.StoreString(room.Code);
                 Log("room " + room.Code);
                 if (net.IsHost) net.Send(new Msg("settings")
                 {
