@@ -92,7 +92,7 @@ public partial class CameraController : Camera2D
             }
         }
         else if (@event is InputEventMagnifyGesture magnify) ZoomBy(magnify.Factor, magnify.Position);
-        else if (@event is InputEventPanGesture pan) { Position += pan.Delta * 20f / Zoom; Clamp(); }
+        else if (@event is InputEventPanGesture pan) { _glideTo = null; _fittedTo = null; Position += pan.Delta * 20f / Zoom; Clamp(); }
     }
 
     /// <summary>Zoom factor around a screen anchor (cursor or pinch) — keeps that point fixed on screen.</summary>
