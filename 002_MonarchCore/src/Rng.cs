@@ -14,13 +14,13 @@ public sealed class Rng
 
     public Rng(ulong seed)
     {
-        var identity = seed + 0x9E3779B97F4A7C15UL;
-        identity = (identity ^ (identity >> 30)) * 0xBF58476D1CE4E5B9UL;
-        identity = (identity ^ (identity >> 27)) * 0x94D049BB133111EBUL;
-        identity ^= identity >> 31;
+        var mixed = seed + 0x9E3779B97F4A7C15UL;
+        mixed = (mixed ^ (mixed >> 30)) * 0xBF58476D1CE4E5B9UL;
+        mixed = (mixed ^ (mixed >> 27)) * 0x94D049BB133111EBUL;
+        mixed ^= mixed >> 31;
         // Forcing the low bit keeps the state nonzero; a zero state would make Next return zero
         // forever.
-        State = identity | 1UL;
+        State = mixed | 1UL;
     }
 
     public uint Next()

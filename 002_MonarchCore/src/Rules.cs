@@ -88,5 +88,5 @@ public static class Rules
     /// Higher speed means shorter ticks. Speed 25 gives 0.08 s. Speed 30 would give 0, so it is
     /// held at 0.004 s. Speeds outside 0..30 are clamped first.
     /// </summary>
-    public static double TickSeconds(int speed) => Math.Max(0.004, (30 - Math.Clamp(speed, 0, 30)) * 0.016);
+    public static double TickSeconds(int speed) => Math.Max(0.004, (MaxSpeed - Math.Clamp(speed, 0, MaxSpeed)) * 0.016);
 }

@@ -32,7 +32,7 @@ public sealed class Session
     /// </summary>
     private readonly Client?[] _seats = new Client?[4];
     public RoomSettings Settings { get; private set; } = new();
-    public int MaxSpeed { get; init; } = 30;
+    public int MaxSpeed { get; init; } = Rules.MaxSpeed;
     public string Code { get; init; } = "";
     public double StartDelayMs { get; init; } = 1000;
     public string Name { get; set; }
@@ -417,8 +417,7 @@ public sealed class Session
 
     private void Finish(bool aborted)
     {
-        var match = _match!;
-        int winner = match.Game.State.Winner;
+        int winner = _match!.Game.State.Winner;
         _match = null;
         _paused = false;
         // -2 marks an abort; otherwise the winner's kingdom, or a negative value when none.

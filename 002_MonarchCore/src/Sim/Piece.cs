@@ -27,7 +27,7 @@ public sealed class Piece
     public OrderType? Order { get; set; }
     public Cell OrderTile { get; set; }
 
-    // The unit's own plan. Intent.Free (= 0) until the unit makes one; IsHolding
+    // The unit's own plan. Intent.None (= 0) until the unit makes one; IsHolding
     // additionally requires IsIdle.
     public Intent Plan { get; set; }
     public Cell PlanTile { get; set; }
