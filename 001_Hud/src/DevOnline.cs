@@ -41,7 +41,7 @@ public partial class DevOnline : Node
         ProcessMode = ProcessModeEnum.Always;
         var name = DevArgs.Value("--name");
         if (name != null) Net.Instance.PlayerName = name;
-        Net.Instance.Connect(DevArgs.Value("--server") ?? "ws://127.0.0.1:24681/ws");
+        Net.Instance.Connect(DevArgs.Value("--server") ?? Net.LocalServer);
         if (DevArgs.Value("--lag") is { } lagFlag && double.TryParse(lagFlag, out var lagMs)
             && Net.Instance.Conn is ServerConnection online) online.LagMs = lagMs;
         Net.Instance.Received += OnMessage;
@@ -108,7 +108,7 @@ public partial class DevOnline : Node
                     Settings = new RoomSettings
                     {
                         MapId = DevArgs.Value("--map") ?? "open-steppe",
-                        Speed = int.TryParse(DevArgs.Value("--speed"), out var s) ? s : 25
+                        Speed = int.TryParse(DevArgs.Value("--speed"), out var s) ? s : Rules.DefaultSpeed
                     }
                 });
             }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Godot;
+using Monarch.Core;
 using Monarch.Core.Net;
 using Monarch.Core.Sim;
 
@@ -75,7 +76,7 @@ public partial class EndScreen : CanvasLayer
         var state = game.State;
         bool spectator = me < 0;
         int winner = state.Winner;
-        bool timeUp = state.Day >= 3000;
+        bool timeUp = state.Day >= Rules.MaxDays;
         bool won = !spectator && winner == me;
 
         var result = Net.Instance.Result;
@@ -89,7 +90,7 @@ public partial class EndScreen : CanvasLayer
         _title.AddThemeColorOverride("font_color",
             won ? Ui.Gold : winner < 0 ? Ui.Ink : Ui.KingdomColour(winner).Lightened(0.2f));
 
-        _subtitle.Text = $"{game.Map.Name} · day {state.Day:N0} of {3000:N0}";
+        _subtitle.Text = $"{game.Map.Name} · day {state.Day:N0} of {Rules.MaxDays:N0}";
 
         foreach (var c in _table.GetChildren()) c.QueueFree();
         foreach (string h in new[] { "Kingdom", "People", "Bases", "" })
@@ -154,7 +155,7 @@ public partial class EndScreen : CanvasLayer
     /// </summary>
     static int Score(GameState s, float territoryPercent, float battles) =>
         // Days left to spare, land owned, and the share of battles won.
-        (int)((3000 - s.Day) * 0.4f) +
+        (int)((Rules.MaxDays - s.Day) * 0.4f) +
         (int)(territoryPercent * 10f * 0.35f) +
         (int)(battles * 1000f * 0.25f);
 
@@ -171,11 +172,11 @@ public partial class EndScreen : CanvasLayer
     /// <summary>
     /// Unlike MainMenu, this does not leave the network session.
     /// </summary>
-    void BackToRoom() => GetTree().ChangeSceneToFile("res://scenes/menu.tscn");
+    void BackToRoom() => GetTree().ChangeSceneToFile(Net.MenuScene);
 
     void MainMenu()
     {
         Net.Instance.Leave();
-        GetTree().ChangeSceneToFile("res://scenes/menu.tscn");
+        GetTree().ChangeSceneToFile(Net.MenuScene);
     }
 }

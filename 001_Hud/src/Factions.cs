@@ -18,7 +18,7 @@ public static class Factions
 
     public static string Name(int k) =>
         k is >= 0 and < 4 ? Theme(k)?.FactionName ?? $"Kingdom {k + 1}"
-        : k == 4 ? "Monsters" : "Nobody";
+        : k == Piece.MonsterKingdom ? "Monsters" : "Nobody";
 
     /// <summary>One colour per faction. Anything without a theme gets a fixed purple.</summary>
     public static Color Colour(int k) =>

@@ -180,13 +180,13 @@ public partial class Hud : CanvasLayer
         // The bar's maximum is the 3000-day stage length, so the day maps straight onto it.
         _dayBar = new ProgressBar
         {
-            MinValue = 0, MaxValue = 3000, ShowPercentage = false,
+            MinValue = 0, MaxValue = Rules.MaxDays, ShowPercentage = false,
             CustomMinimumSize = new Vector2(150, 4),
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         clock.AddChild(_day);
         clock.AddChild(_dayBar);
-        clock.TooltipText = $"A stage lasts {3000:N0} days.";
+        clock.TooltipText = $"A stage lasts {Rules.MaxDays:N0} days.";
         row.AddChild(clock);
 
         row.AddChild(Ui.Spacer(true));
@@ -255,7 +255,7 @@ public partial class Hud : CanvasLayer
         _taxSlider = new HSlider
         {
             Name = "TaxSlider",
-            MinValue = 0, MaxValue = 30, Step = 1, Value = 10,
+            MinValue = 0, MaxValue = Rules.MaxTaxRate, Step = 1, Value = Rules.StartingTaxRate,
             CustomMinimumSize = new Vector2(0, 20),
             FocusMode = Control.FocusModeEnum.None,
         };
@@ -547,11 +547,11 @@ public partial class Hud : CanvasLayer
     /// <summary>Speed 30 reads "Max"; below it the label shows 5 / (30 - speed).</summary>
     public static string SpeedLabel(int speed)
     {
-        if (speed >= 30) return "Max";
+        if (speed >= Rules.MaxSpeed) return "Max";
         // The check above avoids dividing by zero at 30. Worked values: 10 gives 5/20 = "x0.25",
         // 25 gives "x1", 27 gives 1.67 shown as "x1.7", 28 gives "x2.5", and 29 gives "x5". Ratios
         // under 1 keep two decimals.
-        float ratio = 5f / (30 - speed);
+        float ratio = 5f / (Rules.MaxSpeed - speed);
         return ratio < 1f ? $"x{ratio:0.##}" : $"x{ratio:0.#}";
     }
 
@@ -587,7 +587,7 @@ public partial class Hud : CanvasLayer
         // whatever the sim holds.
         if (!_sentTax.HasValue) _taxSlider.Value = mine.TaxRate;
         _autoTax.ButtonPressed = mine.AutoTax;
-        _taxLabel.Text = $"Tax rate {mine.TaxRate} of {30}{(mine.AutoTax ? " (auto)" : "")}";
+        _taxLabel.Text = $"Tax rate {mine.TaxRate} of {Rules.MaxTaxRate}{(mine.AutoTax ? " (auto)" : "")}";
         _syncingTax = false;
     }
 
@@ -643,7 +643,7 @@ public partial class Hud : CanvasLayer
     {
         if (kingdom != PlayerKingdom || Spectating || Throttled("razed", 8)) return;
         // Raider 4 is named as monsters; every other value goes through the kingdom name.
-        string who = raider == 4 ? "Monsters" : Ui.KingdomName(raider);
+        string who = raider == Piece.MonsterKingdom ? "Monsters" : Ui.KingdomName(raider);
         _toasts.Show("A base was razed", $"{who} destroyed one of your bases.", Ui.KingdomColour(raider), cell, "alert");
     }
 

@@ -12,9 +12,9 @@ public partial class Minimap : Control
 {
     private const int PixelsPerTile = 3;
     private const float Refresh = 0.25f;
-    private const int MapTiles = 64;
+    private const int MapTiles = MapData.Width;
     private const int Kingdoms = 4;
-    private const float TilePixels = 32f;
+    private const float TilePixels = Board.TileSize;
 
     private static readonly Dictionary<MapData.TileType, Color> TerrainColours = new()
     {

@@ -251,15 +251,15 @@ public partial class NewGameScreen : CanvasLayer
     private static ImageTexture Preview(MapDefinition map)
     {
         var terrain = map.BuildTerrain();
-        var image = Image.CreateEmpty(128, 128, false, Image.Format.Rgba8);
+        var image = Image.CreateEmpty(MapData.Width * 2, MapData.Height * 2, false, Image.Format.Rgba8);
         // Terrain is read as 64x64 tiles in row-major order, and each tile becomes a 2x2 pixel
         // block in the 128x128 image.
-        for (var y = 0; y < 64; y++)
+        for (var y = 0; y < MapData.Height; y++)
         {
-            for (var x = 0; x < 64; x++)
+            for (var x = 0; x < MapData.Width; x++)
             {
                 var colour = Minimap.TerrainColour(
-                    (Monarch.Core.Maps.MapData.TileType)terrain[y * 64 + x]);
+                    (MapData.TileType)terrain[y * MapData.Width + x]);
                 image.FillRect(new Rect2I(x * 2, y * 2, 2, 2), colour);
             }
         }

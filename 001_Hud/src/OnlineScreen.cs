@@ -162,7 +162,7 @@ public partial class OnlineScreen : CanvasLayer
     }
 
     private static string DefaultServer
-        => OS.IsDebugBuild() ? "ws://127.0.0.1:24681/ws" : "wss://play.example/ws";
+        => OS.IsDebugBuild() ? Net.LocalServer : "wss://play.example/ws";
 
     private void SaveIdentity()
     {
@@ -383,7 +383,7 @@ public partial class OnlineScreen : CanvasLayer
         _speed = new OptionButton { FocusMode = Control.FocusModeEnum.None };
         // Items follow Speeds in order; the selected index is turned back into a speed through
         // that array.
-        foreach (int s in Speeds) _speed.AddItem(Hud.SpeedLabel(s) + (s == 25 ? " (normal)" : ""));
+        foreach (int s in Speeds) _speed.AddItem(Hud.SpeedLabel(s) + (s == Rules.DefaultSpeed ? " (normal)" : ""));
         _speed.ItemSelected += _ => SendSettings();
         settingsPanel.AddChild(Labelled("Game speed", _speed));
 

@@ -1,4 +1,5 @@
 using Godot;
+using Monarch.Core;
 using Monarch.Core.Net;
 using Monarch.Hud;
 
@@ -84,7 +85,7 @@ public partial class PauseMenu : CanvasLayer
             _music.SetValueNoSignal(Audio.MusicVolume);
             _effects.SetValueNoSignal(Audio.EffectsVolume);
             // With no match, the slider shows 25.
-            int speed = Net.Instance.Match?.Speed ?? 25;
+            int speed = Net.Instance.Match?.Speed ?? Rules.DefaultSpeed;
             _speed.SetValueNoSignal(speed);
             // Only the host may change the speed; other players see the value read-only, with a
             // note.
@@ -119,7 +120,7 @@ public partial class PauseMenu : CanvasLayer
         col.AddChild(Ui.Button("Leave game", () =>
         {
             Net.Instance.Leave();
-            GetTree().ChangeSceneToFile("res://scenes/menu.tscn");
+            GetTree().ChangeSceneToFile(Net.MenuScene);
         }));
         col.AddChild(Ui.Button("Quit to desktop", () => GetTree().Quit()));
         // The info label is child 1 of this column, the empty label added above. Moving the rows
@@ -176,7 +177,7 @@ public partial class PauseMenu : CanvasLayer
         speedRow.AddChild(_speedLabel);
         col.AddChild(speedRow);
         // The range 0 to 30 must match the "of 30" in SpeedText.
-        _speed = new HSlider { MinValue = 0, MaxValue = 30, Step = 1, CustomMinimumSize = new Vector2(0, 20), FocusMode = Control.FocusModeEnum.None };
+        _speed = new HSlider { MinValue = 0, MaxValue = Rules.MaxSpeed, Step = 1, CustomMinimumSize = new Vector2(0, 20), FocusMode = Control.FocusModeEnum.None };
         _speed.ValueChanged += v =>
         {
             Net.Instance.SetSpeed((int)v);
@@ -193,8 +194,8 @@ public partial class PauseMenu : CanvasLayer
     /// note.
     /// </summary>
     private static string SpeedText(int speed) =>
-        $"{speed} of {30} ({Hud.SpeedLabel(speed)}"
-        + (speed == 25 ? ", the original's default" : "") + ")";
+        $"{speed} of {Rules.MaxSpeed} ({Hud.SpeedLabel(speed)}"
+        + (speed == Rules.DefaultSpeed ? ", the original's default" : "") + ")";
 
     /// <summary>One clickable knob over a caption, for the settings rows.</summary>
     private static Knob BigKnob(HBoxContainer row, string caption, float value, float reset)

@@ -1,4 +1,5 @@
 using Godot;
+using Monarch.Core;
 using Monarch.Core.Sim;
 
 public partial class PieceView : Node2D
@@ -30,6 +31,6 @@ public partial class PieceView : Node2D
         // A kingdom with no theme gets no texture.
         if (t == null) return null;
         if (p.IsKing) return t.KingSheet;
-        return p.Strength switch { < 1000 => t.PeasantSheet, < 10000 => t.SoldierSheet, _ => t.KnightSheet };
+        return p.Strength switch { < Rules.MediumUnit => t.PeasantSheet, < Rules.LargeUnit => t.SoldierSheet, _ => t.KnightSheet };
     }
 }

@@ -42,12 +42,12 @@ public partial class SelectionController : Node2D
         new(Command.Hold, "Hold", Key.H, Glyph.Kind.Shield,
             "Found a base there (or take up one of ours) and hold it for good.", false),
         new(Command.Build, "Base", Key.B, Glyph.Kind.BuildBase,
-            $"Found a base on clear land ({100} gold), then carry on alone.", false),
+            $"Found a base on clear land ({Rules.BaseCost} gold), then carry on alone.", false),
         new(Command.Clear, "Clear", Key.C, Glyph.Kind.Axe,
             "Clear forest or swamp so it can be settled.", false),
         new(Command.Bridge, "Bridge", Key.R, Glyph.Kind.Bridge,
-            $"Build a bridge on water by the bank ({30} gold a point, " +
-            $"{101} points), or repair a broken one ({2} a point).", false),
+            $"Build a bridge on water by the bank ({Rules.BridgeCostPerPoint} gold a point, " +
+            $"{Rules.BridgePointsNeeded} points), or repair a broken one ({Rules.BridgeRepairPerPoint} a point).", false),
         new(Command.Fence, "Barricade", Key.F, Glyph.Kind.Fence,
             "Raise a barricade that blocks the way (1 gold per 4 points).", false),
         new(Command.Demolish, "Wreck", Key.X, Glyph.Kind.Hammer,
@@ -554,10 +554,10 @@ public partial class SelectionController : Node2D
                 // Holding a base you already own is always allowed. Otherwise the first failing
                 // check names the problem: 100 gold, then cleared land, then room for a base.
                 return c == Command.Hold && Game.IsOwnBase(tile, Me) ? null
-                    : ((gold >= 100)
+                    : ((gold >= Rules.BaseCost)
                         ? (Game.IsWasteland(tile) ? "Clear the land first"
                             : (Game.CanBuildBase(tile, Me) ? null : "No room for a base here"))
-                        : $"Needs {100} gold");
+                        : $"Needs {Rules.BaseCost} gold");
             case Command.Clear:
                 return !Game.IsWasteland(tile) ? "Only forest or swamp can be cleared" : null;
             case Command.Bridge:
@@ -571,7 +571,7 @@ public partial class SelectionController : Node2D
             {
                 var s = Game.StructureAt(tile);
                 if (s is { Kind: StructureKind.Fence })
-                    return !s.Standing || s.Durability < 255 ? null : "Already at full strength";
+                    return !s.Standing || s.Durability < Rules.MaxDurability ? null : "Already at full strength";
                 return Game.CanBuildFence(tile) ? null : "Can't put a barricade here";
             }
             case Command.Demolish:
@@ -658,19 +658,19 @@ public partial class SelectionController : Node2D
             else if (structure is { Kind: StructureKind.Bridge })
             {
                 // An intact finished bridge offers only Break.
-                if (structure.Broken) _menu.AddItem($"Repair bridge ({2} gold a point)", (int)MenuAction.BuildBridge);
-                else if (!structure.Standing) _menu.AddItem($"Keep building bridge ({structure.Progress}/{101})", (int)MenuAction.BuildBridge);
+                if (structure.Broken) _menu.AddItem($"Repair bridge ({Rules.BridgeRepairPerPoint} gold a point)", (int)MenuAction.BuildBridge);
+                else if (!structure.Standing) _menu.AddItem($"Keep building bridge ({structure.Progress}/{Rules.BridgePointsNeeded})", (int)MenuAction.BuildBridge);
                 _menu.AddItem(structure.Broken ? "Wreck bridge further" : "Break bridge", (int)MenuAction.Demolish);
             }
             else if (structure is { Kind: StructureKind.Fence })
             {
-                if (!structure.Standing || structure.Durability < 255)
+                if (!structure.Standing || structure.Durability < Rules.MaxDurability)
                     _menu.AddItem("Build up barricade", (int)MenuAction.BuildFence);
                 _menu.AddItem("Tear down barricade", (int)MenuAction.Demolish);
             }
             else if (Game.CanBuildBridge(tile))
             {
-                _menu.AddItem($"Build bridge ({30} gold a point, {101} points)", (int)MenuAction.BuildBridge);
+                _menu.AddItem($"Build bridge ({Rules.BridgeCostPerPoint} gold a point, {Rules.BridgePointsNeeded} points)", (int)MenuAction.BuildBridge);
             }
             else if (Game.CanBuildFence(tile))
             {
@@ -687,7 +687,7 @@ public partial class SelectionController : Node2D
                 // added, so the id is looked up. The item still shows but greys out when Problem
                 // objects.
                 _menu.SetItemDisabled(_menu.GetItemIndex((int)MenuAction.Defend), Problem(Command.Hold, tile) != null);
-                _menu.AddItem($"Build a base here ({100} gold)", (int)MenuAction.Build);
+                _menu.AddItem($"Build a base here ({Rules.BaseCost} gold)", (int)MenuAction.Build);
                 _menu.SetItemDisabled(_menu.GetItemIndex((int)MenuAction.Build), Problem(Command.Build, tile) != null);
             }
             _menu.AddItem("Auto (act on their own)", (int)MenuAction.Auto);
@@ -769,10 +769,10 @@ public partial class SelectionController : Node2D
         {
             if (s.Kind == StructureKind.Bridge)
                 return s.Broken ? ("Broken bridge", "Repair it to cross")
-                    : (s.Standing ? ("Bridge", $"Durability {s.Durability}/{255}")
-                                  : ("Bridge (building)", $"{s.Progress}/{101} points"));
+                    : (s.Standing ? ("Bridge", $"Durability {s.Durability}/{Rules.MaxDurability}")
+                                  : ("Bridge (building)", $"{s.Progress}/{Rules.BridgePointsNeeded} points"));
             // Barricades finish at 100 points, bridges at 101.
-            return s.Standing ? ("Barricade", $"Durability {s.Durability}/{255}")
+            return s.Standing ? ("Barricade", $"Durability {s.Durability}/{Rules.MaxDurability}")
                               : ("Barricade (building)", $"{s.Progress}/{100} points");
         }
         return (of, Game.IsWasteland(tile) ? "Clear it before building" : "");
@@ -848,7 +848,7 @@ public partial class SelectionController : Node2D
         if (HoverOnMap && (Targeting != null || _selected.Count > 0))
         {
             // Tiles are 32 px. Shrinking by 1 keeps the outline inside the tile.
-            var rect = new Rect2(new Vector2(HoverTile.X, HoverTile.Y) * 32f, 32f * Vector2.One)
+            var rect = new Rect2(new Vector2(HoverTile.X, HoverTile.Y) * Board.TileSize, Board.TileSize * Vector2.One)
                 .Grow(-1);
             // While a command waits, the box shows whether it would be accepted. Otherwise it is a
             // faint white hint.

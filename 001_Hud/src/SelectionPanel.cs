@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Monarch.Core;
 using Monarch.Core.Sim;
 using Command = SelectionController.Command;
 
@@ -150,7 +151,7 @@ public partial class SelectionPanel : HBoxContainer
         {
             var u = units[0];
             // Thresholds: 10000 and up is Large, 1000 to 9999 is Medium.
-            var size = u.Strength >= 10000 ? "Large" : u.Strength >= 1000 ? "Medium" : "Small";
+            var size = u.Strength >= Rules.LargeUnit ? "Large" : u.Strength >= Rules.MediumUnit ? "Medium" : "Small";
             _status.Text = size + " unit, " + SelectionController.DescribeOrder(u) + ". Away from a base it loses a little strength each day.";
         }
         else

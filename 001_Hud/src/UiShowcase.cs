@@ -26,7 +26,7 @@ public partial class UiShowcase : Node
         // Staged once only, and only after a game exists.
         if (_staged || World.Game is not { } world0 || world0.State.Day < StageDay) return;
         _staged = true;
-        if (Net.Instance.IsHost) Net.Instance.SetSpeed(25);
+        if (Net.Instance.IsHost) Net.Instance.SetSpeed(Rules.DefaultSpeed);
         var units = DevHost.Both(g =>
         {
             var mine = g.Units.Where(u => u.Kingdom == 0).Take(4).ToList();

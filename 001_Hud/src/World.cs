@@ -64,7 +64,7 @@ public partial class World : Node2D
 
     void BuildTileSet()
     {
-        var tileSize = new Vector2I(32, 32);
+        var tileSize = new Vector2I(Board.TileSize, Board.TileSize);
         var tileSet = new TileSet { TileSize = tileSize };
         for (var t = 0; t < TerrainTextures.Length; t++)
         {
