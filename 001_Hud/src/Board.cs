@@ -13,5 +13,5 @@ public static class Board
     /// Flooring maps x = -5 to tile -1, not 0.
     /// </summary>
     public static Cell CellAt(Vector2 world) => new Cell(Mathf.FloorToInt(world.X / TileSize), Mathf.FloorToInt(world.Y / TileSize));
-    public static Vector2I ToV(Cell c) => new Vector2I(c.X, c.Y);
+    public static Vector2I ToVector2I(Cell c) => new Vector2I(c.X, c.Y);
 }

@@ -74,9 +74,8 @@ public partial class DevOnline : Node
                 net.Send(new Msg("create") { Name = net.PlayerName + "'s test", Public = DevArgs.Has("--public") });
                 Log("creating a room");
             }
-            else if (DevArgs.Value("--join-code") is { } raw)
+            else if (DevArgs.Value("--join-code") is { } code)
             {
-                var code = raw;
                 if (code.StartsWith("@"))
                 {
                     var path = code[1..];

@@ -79,10 +79,8 @@ public partial class EndScreen : CanvasLayer
         bool timeUp = state.Day >= Rules.MaxDays;
         bool won = !spectator && winner == me;
 
-        var result = Net.Instance.Result;
-
         // A result of -2 overrides every other title.
-        if (result == -2) _title.Text = "The host ended the game";
+        if (Net.Instance.Result == -2) _title.Text = "The host ended the game";
         else if (spectator) _title.Text = winner >= 0 ? $"{Ui.KingdomName(winner)} wins" : "Time has run out";
         else _title.Text = won ? "Victory" : winner >= 0 ? $"{Ui.KingdomName(winner)} wins" :
             timeUp && state.Kingdoms[me].Alive ? "Time has run out" : "Defeat";
@@ -119,12 +117,12 @@ public partial class EndScreen : CanvasLayer
         _stats.Visible = !spectator;
         if (!spectator)
         {
-            var me_ = state.Kingdoms[me];
+            var mine = state.Kingdoms[me];
             // Counts only connected territory, as a share of all tiles. For example, 150 of 1200
             // tiles gives 12.5.
             float land = 100f * game.ConnectedTerritory(me).Count / state.Owner.Length;
             // With no battles fought the rate is 0, which avoids dividing by zero.
-            float battles = me_.BattlesFought == 0 ? 0 : (float)me_.BattlesWon / me_.BattlesFought;
+            float battles = mine.BattlesFought == 0 ? 0 : (float)mine.BattlesWon / mine.BattlesFought;
             _stats.Text = $"Territory {land:0.0}% · battles won {battles * 100:0}% · " +
                           $"score {Score(state, land, battles):N0}";
         }

@@ -39,8 +39,8 @@ public partial class Glyph : Control
     }
 
     // Glyphs are described on a unit square, then scaled up.
-    private float _s;
-    private Vector2 _o;
+    private float _scale;
+    private Vector2 _origin;
 
     public static Glyph Make(Kind kind, float size, Color? colour = null)
     {
@@ -56,12 +56,12 @@ public partial class Glyph : Control
 
     // --- drawing helpers (unit square in, pixels out) ------------------------
 
-    private Vector2 P(float x, float y) => _o + new Vector2(x, y) * _s;
+    private Vector2 P(float x, float y) => _origin + new Vector2(x, y) * _scale;
     /// <summary>
     /// Strokes never go below one pixel, so fine lines survive small sizes. A 0.04 stroke at 16 px
     /// would be 0.64 px, so it is drawn at 1.
     /// </summary>
-    private float W(float w) => Mathf.Max(1f, w * _s);
+    private float W(float w) => Mathf.Max(1f, w * _scale);
 
     private void Poly(Color c, params float[] xy)
     {
@@ -76,25 +76,25 @@ public partial class Glyph : Control
         => DrawLine(P(x1, y1), P(x2, y2), c ?? _colour, W(w), true);
 
     private void Circle(float x, float y, float r, Color? c = null)
-        => DrawCircle(P(x, y), r * _s, c ?? _colour);
+        => DrawCircle(P(x, y), r * _scale, c ?? _colour);
 
     /// <summary>
     /// A full circle uses 32 segments. Partial arcs use 24.
     /// </summary>
     private void Ring(float x, float y, float r, float w, Color? c = null)
-        => DrawArc(P(x, y), r * _s, 0, Mathf.Tau, 32, c ?? _colour, W(w), true);
+        => DrawArc(P(x, y), r * _scale, 0, Mathf.Tau, 32, c ?? _colour, W(w), true);
 
     private void Arc(float x, float y, float r, float from, float to, float w)
-        => DrawArc(P(x, y), r * _s, Mathf.DegToRad(from), Mathf.DegToRad(to), 24, _colour, W(w), true);
+        => DrawArc(P(x, y), r * _scale, Mathf.DegToRad(from), Mathf.DegToRad(to), 24, _colour, W(w), true);
 
     // --- the glyphs ----------------------------------------------------------
 
     public override void _Draw()
     {
         // Fit the largest square that fits the control, centred on the longer axis. A 40×24
-        // control gives _s = 24 and _o = (8, 0).
-        _s = Mathf.Min(Size.X, Size.Y);
-        _o = (Size - new Vector2(_s, _s)) / 2f;
+        // control gives _scale = 24 and _origin = (8, 0).
+        _scale = Mathf.Min(Size.X, Size.Y);
+        _origin = (Size - new Vector2(_scale, _scale)) / 2f;
         var ink = _colour;
         // This is drawn over the ink, not erased from it. It darkens whatever lies under it, so
         // the background never shows through.

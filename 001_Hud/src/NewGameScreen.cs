@@ -222,7 +222,7 @@ public partial class NewGameScreen : CanvasLayer
         {
             // Kingdoms 1 to 3 minus the partner; for example, partner 2 gives "1 and 3" as names.
             // Index 0 is never listed.
-            var against = string.Join(" and ", System.Linq.Enumerable
+            var against = string.Join(" and ", Enumerable
                 .Range(1, 3).Where(i => i != _partner).Select(Ui.KingdomName));
             _allianceText.Text =
                 $"You and {Ui.KingdomName(_partner)} against {against}. " +
@@ -278,15 +278,15 @@ public partial class NewGameScreen : CanvasLayer
         // kingdom order. Drawn last so they sit over everything else.
         for (var i = 0; i < map.Castles.Length; i++)
         {
-            var core = map.Castles[i];
+            var castle = map.Castles[i];
             // A 10x10 dark square with an 8x8 colour square on top leaves a one-pixel border. For
             // a castle at (10, 10) the dark square spans pixels 16 to 25 and the colour spans 17
             // to 24.
             image.FillRect(
-                new Rect2I((core.X - 2) * 2, (core.Y - 2) * 2, 10, 10),
+                new Rect2I((castle.X - 2) * 2, (castle.Y - 2) * 2, 10, 10),
                 new Color(0.05f, 0.05f, 0.05f));
             image.FillRect(
-                new Rect2I((core.X - 1) * 2 - 1, (core.Y - 1) * 2 - 1, 8, 8),
+                new Rect2I((castle.X - 1) * 2 - 1, (castle.Y - 1) * 2 - 1, 8, 8),
                 Ui.KingdomColour(i));
         }
         return ImageTexture.CreateFromImage(image);

@@ -477,18 +477,18 @@ public partial class OnlineScreen : CanvasLayer
             name.CustomMinimumSize = new Vector2(70, 0);
             row.AddChild(name);
 
-            bool people = slot.Id != null;
-            var who = Ui.Label(people ? $"{slot.Name}{(slot.Id == room.HostId ? " (host)" : "")}{(slot.Connected ? "" : " (away)")}" : "Computer", people ? "Value" : "Small");
+            bool human = slot.Id != null;
+            var who = Ui.Label(human ? $"{slot.Name}{(slot.Id == room.HostId ? " (host)" : "")}{(slot.Connected ? "" : " (away)")}" : "Computer", human ? "Value" : "Small");
             who.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             row.AddChild(who);
 
             // The host is always ready by definition — saying so would just look like a bug.
-            if (people && slot.Id != room.HostId)
+            if (human && slot.Id != room.HostId)
                 row.AddChild(Ui.Label(slot.Ready ? "Ready" : "Not ready", "Hotkey"));
 
             int kingdom = slot.Kingdom;
             // Seats are addressed by kingdom index, both for sitting and for removing someone.
-            if (!people)
+            if (!human)
                 row.AddChild(Ui.Button("Sit here", () => Net.Send(new Msg("take") { I = kingdom })));
             else if (host && slot.Id != Net.MyId)
                 row.AddChild(Ui.Button("Remove", () => Net.Send(new Msg("kick") { I = kingdom }), "Flat"));

@@ -12,8 +12,8 @@ public partial class PieceView : Node2D
 
     public void Show(Piece p, float tickSeconds, float delta)
     { 
-        var textureKey = SheetFor(p);
-        if (_sprite.Texture != textureKey) _sprite.Texture = textureKey;
+        var sheet = SheetFor(p);
+        if (_sprite.Texture != sheet) _sprite.Texture = sheet;
         // Covers 48 px per tick, e.g. 0.5 s ticks give 96 px/s. The 0.004 floor keeps zero ticks
         // from dividing by zero.
         var old = Position; float speed = 48f / Mathf.Max(tickSeconds, 0.004f);
@@ -23,7 +23,7 @@ public partial class PieceView : Node2D
         _walk.Update(_sprite, Position - old, delta);
     }
 
-    private static Texture2D SheetFor(Monarch.Core.Sim.Piece p)
+    private static Texture2D SheetFor(Piece p)
     {
         // Loaded once and shared by every view.
         if (p.IsMonster) return _monsterSheet ??= GD.Load<Texture2D>("res://assets/objects/monster.png");

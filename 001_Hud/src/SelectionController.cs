@@ -159,11 +159,11 @@ public partial class SelectionController : Node2D
             if (motion.Position.DistanceTo(_pressScreen) > DragThreshold)
                 _dragging = true;
         }
-        else if (@event is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false })
+        else if (@event is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } release)
         {
             // Marking the release handled keeps it from reaching _UnhandledInput, so it is not
             // processed a second time.
-            OnLeftButton(@event as InputEventMouseButton);
+            OnLeftButton(release);
             GetViewport().SetInputAsHandled();
         }
     }
@@ -512,17 +512,17 @@ public partial class SelectionController : Node2D
             _ => OrderType.Standby
         };
 
-        var units = Selected;
-        var ids = units.Where(p => p.IsUnit).Select(p => p.Id).ToArray();
+        var pieces = Selected;
+        var ids = pieces.Where(p => p.IsUnit).Select(p => p.Id).ToArray();
         // Units get every command except Home. The king gets only Move and Home. A selected king
         // is left out of all other orders.
         if (ids.Length > 0 && c != Command.Home)
             Net.Instance.Command(Monarch.Core.Sim.Command.Orders(ids, order, tile));
 
         // the king walks where he is wanted, but never default to him wrecking things
-        if (units.Any(p => p.IsKing) && c == Command.Move)
+        if (pieces.Any(p => p.IsKing) && c == Command.Move)
             Net.Instance.Command(Monarch.Core.Sim.Command.MoveKing(tile));
-        else if (units.Any(p => p.IsKing) && c == Command.Home)
+        else if (pieces.Any(p => p.IsKing) && c == Command.Home)
             Net.Instance.Command(Monarch.Core.Sim.Command.MoveKing(Game.Castles[Me]));
 
         Audio.Play("order");
@@ -592,21 +592,21 @@ public partial class SelectionController : Node2D
         // Work on caves and structures comes first, and only when units are selected. Attacks come
         // next, then joining, then a plain move. All attacks are Move orders, since walking into
         // an enemy attacks it.
-        var foe = Game.PieceAt(tile);
+        var piece = Game.PieceAt(tile);
         if (HasUnits)
         {
             var cave = Game.CaveAt(tile);
             if (cave is { Sealed: false })
                 return (Command.Seal, "Seal the cave");
 
-            var water = Game.StructureAt(tile);
-            if (water != null && water.Kind == StructureKind.Bridge && !water.Broken && !water.Standing)
+            var structure = Game.StructureAt(tile);
+            if (structure != null && structure.Kind == StructureKind.Bridge && !structure.Broken && !structure.Standing)
                 return (Command.Bridge, "Keep building the bridge");
-            if (water != null && water.Kind == StructureKind.Bridge && water.Broken)
+            if (structure != null && structure.Kind == StructureKind.Bridge && structure.Broken)
                 return (Command.Bridge, "Repair the bridge");
-            if (water != null && water.Kind == StructureKind.Fence && !water.Standing)
+            if (structure != null && structure.Kind == StructureKind.Fence && !structure.Standing)
                 return (Command.Fence, "Keep building the barricade");
-            if (water != null && water.Kind == StructureKind.Fence && water.Standing)
+            if (structure != null && structure.Kind == StructureKind.Fence && structure.Standing)
                 return (Command.Demolish, "Tear down the barricade");
 
             // Only bare water qualifies here; a tile with a structure was handled above.
@@ -614,10 +614,10 @@ public partial class SelectionController : Node2D
                 return (Command.Bridge, "Build a bridge");
         }
 
-        if (foe != null && foe.IsMonster)
+        if (piece != null && piece.IsMonster)
             return (Command.Move, "Attack the monster");
-        if (foe != null && Game.IsEnemy(Me, foe.Kingdom))
-            return (Command.Move, $"Attack {Ui.KingdomName(foe.Kingdom)}'s {(foe.IsKing ? "king" : "unit")}");
+        if (piece != null && Game.IsEnemy(Me, piece.Kingdom))
+            return (Command.Move, $"Attack {Ui.KingdomName(piece.Kingdom)}'s {(piece.IsKing ? "king" : "unit")}");
         var castle = Game.CastleOwner(tile);
         if (castle >= 0 && castle != Me && Game.IsEnemy(Me, castle))
             return (Command.Move, $"Storm {Ui.KingdomName(castle)}'s castle");
@@ -626,7 +626,7 @@ public partial class SelectionController : Node2D
             return (Command.Move, $"Raid {Ui.KingdomName(ebase.Kingdom)}'s base");
 
         // joining your own
-        if (foe != null && foe.IsUnit && foe.Kingdom == Me && HasUnits && !_selected.Contains(foe.Id))
+        if (piece != null && piece.IsUnit && piece.Kingdom == Me && HasUnits && !_selected.Contains(piece.Id))
             return (Command.Move, "Join up");
 
         return (Command.Move, Selected.Count(p => p.IsUnit) > 1 ? "Gather here" : "Move here");
@@ -743,7 +743,7 @@ public partial class SelectionController : Node2D
             _ => "Grassland"
         };
         int owner = Game.OwnerAt(tile);
-        string of = owner >= 0 ? ground + " · " + Ui.KingdomName(owner) + " land" : ground;
+        string land = owner >= 0 ? ground + " · " + Ui.KingdomName(owner) + " land" : ground;
 
         if (Game.PieceAt(tile) is { } p)
         {
@@ -761,7 +761,7 @@ public partial class SelectionController : Node2D
         if (castle >= 0)
             return ($"{Ui.KingdomName(castle)}'s castle", Game.KingOf(castle) != null ? "The king's seat" : "Fallen");
         if (Game.BaseAt(tile) is { } b)
-            return ($"{Ui.KingdomName(b.Kingdom)} base", $"{Ui.Number(b.Population)} people · {of}");
+            return ($"{Ui.KingdomName(b.Kingdom)} base", $"{Ui.Number(b.Population)} people · {land}");
         if (Game.CaveAt(tile) is { } cave)
             return cave.Sealed ? ("Sealed cave", "No more monsters here")
                                : ("Monster den", "Monsters come out of here; seal it with a unit");
@@ -775,7 +775,7 @@ public partial class SelectionController : Node2D
             return s.Standing ? ("Barricade", $"Durability {s.Durability}/{Rules.MaxDurability}")
                               : ("Barricade (building)", $"{s.Progress}/{100} points");
         }
-        return (of, Game.IsWasteland(tile) ? "Clear it before building" : "");
+        return (land, Game.IsWasteland(tile) ? "Clear it before building" : "");
     }
 
     public static string DescribeOrder(Piece u)

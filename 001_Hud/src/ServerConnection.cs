@@ -41,7 +41,7 @@ public sealed class ServerConnection : Connection
         _ws?.Close();
         _ws = new WebSocketPeer
         {
-            // A full world fix runs to a megabyte or more; the default inbound buffer will
+            // A full snapshot runs to a megabyte or more; the default inbound buffer will
             // refuse it outright rather than wait.
             InboundBufferSize = 4 * 1024 * 1024,
             OutboundBufferSize = 1024 * 1024,

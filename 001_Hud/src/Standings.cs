@@ -46,14 +46,14 @@ public partial class Standings : PanelContainer
 
         for (int k = 0; k < 4; k++)
         {
-            var held = game.KingdomOf(k);
+            var kingdom = game.KingdomOf(k);
             var row = _rows[k];
             row.Population = population[k];
             // An empty world would divide by zero, so the share falls to 0. For example, 300 of
             // 1200 people gives 0.25.
             row.Share = headcount > 0 ? (float)population[k] / headcount : 0;
             row.Bases = game.BaseCount(k);
-            row.Alive = held.Alive;
+            row.Alive = kingdom.Alive;
 
             string? name = Net.Instance.Room?.Slots is { } roster && k < roster.Length && roster[k].Id is not null ? roster[k].Name : null;
             // The first match wins: "You", then "Ally", then a human player's roster name. With no
@@ -61,11 +61,11 @@ public partial class Standings : PanelContainer
             // kingdom's name.
             row.Badge = k == me ? "You"
                         : own is not null && own.Ally == k ? "Ally"
-                        : name is not null && held.Human ? name
-                        : own is null && held.Ally >= 0 ? "+ " + Ui.KingdomName(held.Ally)
+                        : name is not null && kingdom.Human ? name
+                        : own is null && kingdom.Ally >= 0 ? "+ " + Ui.KingdomName(kingdom.Ally)
                         : "";
 
-            row.TooltipText = held.Alive
+            row.TooltipText = kingdom.Alive
                 ? $"{Ui.KingdomName(k)}: {Ui.Number(population[k])} people in {row.Bases} bases\nClick to look at the castle"
                 : $"{Ui.KingdomName(k)} has fallen";
             // Setting the properties does not redraw the row, so the redraw is asked for here.

@@ -24,7 +24,7 @@ public partial class UiShowcase : Node
     public override void _Process(double delta)
     {
         // Staged once only, and only after a game exists.
-        if (_staged || World.Game is not { } world0 || world0.State.Day < StageDay) return;
+        if (_staged || World.Game is not { } game || game.State.Day < StageDay) return;
         _staged = true;
         if (Net.Instance.IsHost) Net.Instance.SetSpeed(Rules.DefaultSpeed);
         var units = DevHost.Both(g =>
@@ -39,7 +39,7 @@ public partial class UiShowcase : Node
             return mine;
         });
         // The king joins the selection, and the camera centres on it.
-        Selection.Select(units.Append(world0.KingOf(0)), false);
+        Selection.Select(units.Append(game.KingOf(0)), false);
         ((CameraController)GetViewport().GetCamera2D()).JumpTo(Selection.Centre(Selection.Selected));
         var hud = GetTree().Root.GetNode<Hud>("Main/HUD");
         switch (Shot)
@@ -62,15 +62,15 @@ public partial class UiShowcase : Node
                 break;
             case "site":
                 // The strongest on it, not whichever happens to come first in the list.
-                Selection.Select(world0.Units.Where(u => u.Kingdom == 0).OrderByDescending(u => u.Strength).Take(5), false);
+                Selection.Select(game.Units.Where(u => u.Kingdom == 0).OrderByDescending(u => u.Strength).Take(5), false);
                 break;
             case "end":
                 DevHost.Both(g => g.ForceEnd(0));
                 break;
             default:
                 // Needs at least three castles and one cave.
-                hud.Notify(new GameEvent(EventKind.KingdomFell, 2, 3, world0.Castles[2]));
-                hud.Notify(new GameEvent(EventKind.MonsterReleased, -1, -1, world0.Map.Caves[0]));
+                hud.Notify(new GameEvent(EventKind.KingdomFell, 2, 3, game.Castles[2]));
+                hud.Notify(new GameEvent(EventKind.MonsterReleased, -1, -1, game.Map.Caves[0]));
                 break;
         }
     }

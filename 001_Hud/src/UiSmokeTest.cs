@@ -144,11 +144,11 @@ public partial class UiSmokeTest : Node
                     $"no base at {_target}; units: {Describe()}");
                 CheckAutoTax();
                 // Clearing land: shift+right-click forest or swamp.
-                var caravan = TestUnit();
-                var land = NearbyTile(caravan.Tile, t => Game.IsWasteland(t));
+                var clearer = TestUnit();
+                var land = NearbyTile(clearer.Tile, t => Game.IsWasteland(t));
                 if (land == null) { Fail("no forest or swamp near a unit"); Finish(); return; }
                 _target = land.Value;
-                Click(Selection.PositionOf(caravan));
+                Click(Selection.PositionOf(clearer));
                 RightClick(_target);
                 Next(day, 1);
                 break;
@@ -339,7 +339,7 @@ public partial class UiSmokeTest : Node
         GetTree().CreateTimer(seconds, processAlways: true).Timeout += () => then();
     }
 
-    /// The new chrome, driven the way a player drives it; @then runs once it is done.
+    /// The chrome, driven the way a player drives it; @then runs once it is done.
     void CheckChrome(System.Action then)
     {
         // Settings: a knob's value reaches the bus it is labelled for.

@@ -1,6 +1,6 @@
 using Godot;
 
-/// <summary>Walking for a pet: a Sprite2D strip of 4 frames per direction,
+/// <summary>Walking for a piece: a Sprite2D strip of 4 frames per direction,
 /// cycled on a timer while moving, parked on the facing row's first frame when still.</summary>
 public sealed class WalkAnimator
 {

@@ -109,7 +109,7 @@ public partial class World : Node2D
             if (_drawnTerrain[i] == terrain[i]) continue;
 
             _drawnTerrain[i] = terrain[i];
-            _terrainLayer.SetCell(Board.ToV(MapData.CellAt(i)), terrain[i], Vector2I.Zero);
+            _terrainLayer.SetCell(Board.ToVector2I(MapData.CellAt(i)), terrain[i], Vector2I.Zero);
         }
     }
 

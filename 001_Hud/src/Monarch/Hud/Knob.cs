@@ -107,7 +107,7 @@ public partial class Knob : Control
         float sweep = Mathf.DegToRad(SweepDeg);
         // Angles run clockwise from +X because Y points down. A value of 0.5 gives 135° + 135° =
         // 270°, straight up.
-        float aVal = a0 + sweep * _value;
+        float valueAngle = a0 + sweep * _value;
 
         bool active = _hover || _dragging || HasFocus();
 
@@ -118,9 +118,9 @@ public partial class Knob : Control
         DrawArc(c, r, a0, a0 + sweep, 40, new Color(1, 1, 1, 0.12f), 3f, true);
         // fill
         if (_value > 0.001f)
-            DrawArc(c, r, a0, aVal, 40, Ui.Gold, 3f, true);
+            DrawArc(c, r, a0, valueAngle, 40, Ui.Gold, 3f, true);
         // pointer
-        var dir = Vector2.FromAngle(aVal);
+        var dir = Vector2.FromAngle(valueAngle);
         DrawLine(c + dir * (r * 0.25f), c + dir * (r - 6f), _value > 0.001f ? Ui.Ink : Ui.Faint, 2.5f, true);
 
         if (ShowPercent && Ui.Body is { } font)
